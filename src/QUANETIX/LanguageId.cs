@@ -1,8 +1,6 @@
 /*
  * A plain pair of strings, an Id and a display Name, for one language.
  */
-using ScottPlot;
-using ScottPlot.Plottables;
 using System.Net.NetworkInformation;
 using System.Windows;
 using System.Windows.Controls;

@@ -678,7 +678,7 @@ public partial class UpdateWindow : Window
             result = WebUtility.UrlEncode(result);
             string sn = WebUtility.UrlEncode(SerialNumber);
             string file = WebUtility.UrlEncode(firmware?.FileName ?? "prm9.zip"); 
-            string url = $"https://update.vendor.example/s-prm9-io/notify.php?name={file}&sn={sn}&result={result}";
+            string url = $"{PRM9Firmware.UpdateServer}notify.php?name={file}&sn={sn}&result={result}";
 
             HttpClient client = new HttpClient();
             AppLog.Write("HTTP GET: " + url);

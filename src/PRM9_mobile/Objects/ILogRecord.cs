@@ -2,7 +2,7 @@
  * Contract for a log record that reads itself from a byte buffer, writes itself back within a size
  * limit, and exposes a JSON view.
  */
-using PRM9LogDecode;
+using static PRM9_mobile.Objects.PRM9LogDecode;
 using System;
 using UtilsLib;
 

@@ -209,7 +209,7 @@ namespace PRM9_mobile.Objects
             return rel;
         }
 
-        public async Task<CmdCalib> CmdCalibMode(bool calibOn, bool ainCurrent, double dacOut, double canLed, double errLed, double rgbRedLed, double rgbGreenLed, double rgbBlueLed, sty.CancellationToken token)
+        public async Task<CmdCalib> CmdCalibMode(bool calibOn, bool ainCurrent, double dacOut = 0, double canLed = 0, double errLed = 0, double rgbRedLed = 0, double rgbGreenLed = 0, double rgbBlueLed = 0, sty.CancellationToken token = default)
         {
             CmdCalib rel = null;
             var cmd = new CmdCalib(AuthToken, calibOn, ainCurrent, dacOut, canLed, errLed, rgbRedLed, rgbGreenLed, rgbBlueLed);
@@ -332,7 +332,7 @@ namespace PRM9_mobile.Objects
         {
             return await CmdService(0xcc, 0x26b4, token);
         }
-        public async Task<CmdServiceResp> CmdGenerator(byte mode, int data, int offset, double t1, double t2, int input, sty.CancellationToken token)
+        public async Task<CmdServiceResp> CmdGenerator(byte mode, int data, int offset, double t1, double t2, int input, sty.CancellationToken token = default)
         {
             var cmd = new ByteBuffer(16);
             cmd.Write((byte)CMD_SERVICE);
@@ -426,7 +426,7 @@ namespace PRM9_mobile.Objects
             cmd.Write((byte)CMD_AUTH);
             cmd.Write((byte)(password == null ? 2 : 1));
             cmd.Write_ZeroString(password != null ? password : "",16);
-            cmd.Write_ZeroString(DateTime.Now.ToString(AUTH_DATE_FORMAT), 20);
+            cmd.Write_ZeroString(DateTime.Now.ToString(AUTH_DATE_FORMAT, System.Globalization.CultureInfo.InvariantCulture), 20);
             A3A4Response resp = await MasterSendAndReceive(cmd.ToArray(), token, CMD_AUTH_RESP);
             var r = DecodeCommand(resp.data);
             if (r != null)
@@ -436,11 +436,11 @@ namespace PRM9_mobile.Objects
             {
                 switch (auth_resp.Result)
                 {
-                    case CmdAuthResp.CmdAuthResult.Success:
-                    case CmdAuthResp.CmdAuthResult.IncorrectPassword:
-                    case CmdAuthResp.CmdAuthResult.AlreadyConnected:
-                    case CmdAuthResp.CmdAuthResult.IncorrectTime:
-                    case CmdAuthResp.CmdAuthResult.LoggFinished:
+                    case CmdAuthResp.CmdAuthResult.Guest:
+                    case CmdAuthResp.CmdAuthResult.User:
+                    case CmdAuthResp.CmdAuthResult.Technician:
+                    case CmdAuthResp.CmdAuthResult.Service:
+                    case CmdAuthResp.CmdAuthResult.Factory:
                         AuthToken = auth_resp.Token;
                         Authorized = true;
                         break;

@@ -8,10 +8,6 @@ using QUANETIX.Objects;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using ScottPlot;
-using ScottPlot.Plottables;
-using ScottPlot.WPF;
-using ScottPlot.DataViews;
 
 namespace QUANETIX.Controls
 {

@@ -5,7 +5,6 @@
  * barb. LinesIntersection relies on InRect, which relies on InRange, so segment tests inherit the
  * tolerance of InRange. Clamp and InRange both accept their bounds in either order.
  */
-using ScottPlot.Colormaps;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -356,13 +356,13 @@ namespace QUANETIX.Controls
 		private void graph_PreviewMouseDoubleClick(object sender, MouseButtonEventArgs e)
 		{
 			// Double-click is blocked below service level.
-			if (App.UILevel < UILevels.UI_SERVICE)
+			if (App.UILevel < CmdAuthResp.CmdAuthResult.Service)
 				e.Handled = true;
 		}
 
 		private void graph_PreviewMouseDown(object sender, MouseButtonEventArgs e)
 		{
-			bool isService = App.UILevel >= UILevels.UI_SERVICE;
+			bool isService = App.UILevel >= CmdAuthResp.CmdAuthResult.Service;
 
 			// While recording, left and middle presses are swallowed so the user cannot pan; the
 			// press point is still recorded for graph_MouseMove.

@@ -1,6 +1,7 @@
 /*
- * Shows one flow picture out of four, each tagged with user or service and can or nocan. The
- * constructor collapses every image whose tag shares a word with the virtual disabled list, then
+ * Shows one flow picture out of four, each tagged with user or service and can or nocan, and the
+ * flow-chart buttons over it that open the views, some of them tagged the same way. The
+ * constructor collapses every element whose tag shares a word with the virtual disabled list, then
  * sets each image's file name from resources. Resizing keeps mainLayout at a height-to-width ratio
  * of 0.5 by adding margins, then passes it to MainControlResizeControl. The default disabled list
  * leaves only the service,nocan picture.
@@ -20,11 +21,19 @@ namespace QUANETIX.Controls
     /// </summary>
     public partial class ServiceControl : UserControl, ICommandSource, IFlowCharButtonStateHolder
     {
+        /// <summary>
+        /// A dependency property, so the flow-chart buttons bound to Command pick up the command
+        /// that is set after construction.
+        /// </summary>
+        public static readonly DependencyProperty CommandProperty =
+            DependencyProperty.Register("Command", typeof(ICommand), typeof(ServiceControl), new UIPropertyMetadata(null));
+
         [System.ComponentModel.Bindable (true)]
         [LocalizabilityAttribute (LocalizationCategory.NeverLocalize)]
         public System.Windows.Input.ICommand Command {
-            get; set;
-        } = null;
+            get { return (ICommand)GetValue(CommandProperty); }
+            set { SetValue(CommandProperty, value); }
+        }
     
         public FlowCharButtonCommonState FlowCharButtonState
         {

@@ -91,14 +91,13 @@ namespace QUANETIX.Dialogs
 				{
 					switch (auth.Result)
 					{
-						// All of these results count as logged in, including the two lock
-						// failures. The entered password, empty for a user login, replaces the
-						// stored one.
-						case CmdAuthResp.CmdAuthResult.Authorized:
-						case CmdAuthResp.CmdAuthResult.SameAsCurrent:
-						case CmdAuthResp.CmdAuthResult.Authorized_Temp:
-						case CmdAuthResp.CmdAuthResult.CannotLockForFlashWrite:
-						case CmdAuthResp.CmdAuthResult.CannotLockForWrite:
+						// Each login level counts as logged in. The entered password, empty for
+						// a user login, replaces the stored one.
+						case CmdAuthResp.CmdAuthResult.Guest:
+						case CmdAuthResp.CmdAuthResult.User:
+						case CmdAuthResp.CmdAuthResult.Technician:
+						case CmdAuthResp.CmdAuthResult.Service:
+						case CmdAuthResp.CmdAuthResult.Factory:
 							AppLog.Write($"Login as {auth.Result}");
 							SecureStorage.Set("password", password);
 							DialogResult = true;

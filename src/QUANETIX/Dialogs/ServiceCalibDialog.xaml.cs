@@ -1117,7 +1117,7 @@ public partial class ServiceCalibDialog : Window
                                               string msg = string.Format(App.ResString("SensorPositionError"),
                                                                          (zero.position * 100).ToString("0"));
 
-                                              if( App.UILevel >= UiLevel.Service )
+                                              if( App.UILevel >= CmdAuthResp.CmdAuthResult.Service )
                                                 {
                                                 MsgBox.ShowWarning(Owner, msg);
                                                 }

@@ -87,6 +87,38 @@ namespace QUANETIX.Objects
 		public const UInt32 ENABLED_FUNCTION_DITHERING = 1 << 25;
 		public const UInt32 ENABLED_FUNCTION_ERROR_OUTPUT = 1 << 26;
 
+		/// <summary>
+		/// The enabled-function bits under the names GainView asks IsEnabled for.
+		/// </summary>
+		public static class SUPPORTED_FUNCTIONS
+		{
+			public const UInt32 GAIN_PLUS = ENABLED_FUNCTION_POSITIVE_GAIN;
+			public const UInt32 GAIN_MINUS = ENABLED_FUNCTION_NEGATIVE_GAIN;
+			public const UInt32 DEADBAND_PLUS = ENABLED_FUNCTION_POSITIVE_DEADBAND;
+			public const UInt32 DEADBAND_MINUS = ENABLED_FUNCTION_NEGATIVE_DEADBAND;
+			public const UInt32 THRESHOLD = ENABLED_FUNCTION_THRESHOLD;
+			public const UInt32 SERVICE = ENABLED_FUNCTION_SERVICE_GAIN;
+			public const UInt32 DEADBAND_ACTIVE = ENABLED_FUNCTION_SERVICE_DEADBAND;
+		}
+
+		/// <summary>
+		/// The PID enabled-function bits under the names PIDView asks IsEnabled for.
+		/// </summary>
+		public enum StatusBit : uint
+		{
+			CTRL_PID_POSITION_ON = ENABLED_FUNCTION_PID_POS,
+			CTRL_PID_CURRENT_ON = ENABLED_FUNCTION_PID_CURR,
+			CTRL_PID_POS_KP_EN = ENABLED_FUNCTION_PID_POS_P,
+			CTRL_PID_POS_KI_EN = ENABLED_FUNCTION_PID_POS_I,
+			CTRL_PID_POS_KD_EN = ENABLED_FUNCTION_PID_POS_D,
+			CTRL_PID_A_KP_EN = ENABLED_FUNCTION_PID_CURRA_P,
+			CTRL_PID_A_KI_EN = ENABLED_FUNCTION_PID_CURRA_I,
+			CTRL_PID_A_KD_EN = ENABLED_FUNCTION_PID_CURRA_D,
+			CTRL_PID_B_KP_EN = ENABLED_FUNCTION_PID_CURRB_P,
+			CTRL_PID_B_KI_EN = ENABLED_FUNCTION_PID_CURRB_I,
+			CTRL_PID_B_KD_EN = ENABLED_FUNCTION_PID_CURRB_D,
+		}
+
 		//------------------------------------------------------------------------------
 
 		public uint EnabledTechnician = uint.MaxValue & ~(ENABLED_FUNCTION_SERVICE_GAIN | ENABLED_FUNCTION_SERVICE_DEADBAND);

@@ -38,10 +38,10 @@ public class PRM9ServiceCalib
             SingleCoil = JsonValue.GetBoolean(value, "singleCoil", false),
             InvPolSen = JsonValue.GetBoolean(value, "negativeDirection", false),
             CoilConfig = (int)JsonValue.GetNumber(value, "coilConfig", 0),
-            PCode = JsonValue.GetString(value, "pCode"),
-            Sap = JsonValue.GetString(value, "sap"),
-            Snv = JsonValue.GetString(value, "snv"),
-            Batch = JsonValue.GetString(value, "batch"),
+            PCode = JsonValue.GetString(value, "pCode", ""),
+            Sap = JsonValue.GetString(value, "sap", ""),
+            Snv = JsonValue.GetString(value, "snv", ""),
+            Batch = JsonValue.GetString(value, "batch", ""),
         };
         return result;
     }

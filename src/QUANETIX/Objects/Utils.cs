@@ -9,7 +9,7 @@ using System;
 using System.Globalization;
 using System.Text.RegularExpressions;
 
-class Utils
+static class Utils
 {
     /// <summary>
     /// Every part of each pattern may be empty, so input still being typed such as "-", "3," or
@@ -54,6 +54,19 @@ class Utils
             return min;
         }
         if (value > max)
+        {
+            return max;
+        }
+        return value;
+    }
+
+    public static T Clamp<T>(T value, T min, T max) where T : IComparable<T>
+    {
+        if (value.CompareTo(min) < 0)
+        {
+            return min;
+        }
+        if (value.CompareTo(max) > 0)
         {
             return max;
         }
@@ -116,7 +129,7 @@ class Utils
         return result;
     }
 
-    public static double ParseDef(string? text, double defValue)
+    public static double ParseDef(this string? text, double defValue)
     {
         if (text == null)
         {
@@ -132,7 +145,7 @@ class Utils
     /// their own type. Example: SetBit&lt;byte&gt;(0x0F, 0x03, false) gives 0x0F &amp; ~0x03 =
     /// 0x0C.
     /// </summary>
-    public static T SetBit<T> (T value, T mask, bool set) where T: struct
+    public static T SetBit<T> (this T value, T mask, bool set) where T: struct
     {
         if (value.GetType().IsEnum)
         {

@@ -8,6 +8,7 @@
  */
 namespace QUANETIX.Objects;
 
+using CML;
 using QUANETIX.Dialogs;
 
 using System;
@@ -31,6 +32,14 @@ public class ValueInfoAttribute : Attribute
     public string unit = "";
     public ValueInfoFlags valueFlags;
     public string? format;
+
+    public ValueInfoAttribute(string name = "", string unit = "", ValueInfoFlags valueFlags = 0, string? format = null)
+    {
+        this.name = name;
+        this.unit = unit;
+        this.valueFlags = valueFlags;
+        this.format = format;
+    }
 
     public delegate bool FilterDelegate(ValueAccessor accessor);
 
@@ -569,6 +578,15 @@ public class EnumAccessorItem
 
 public class EnumAccessorGroup : EnumAccessorItem
 {
+    /// <summary>
+    /// Group values, plain int constants so they pass to the constructor without a cast.
+    /// </summary>
+    public static class GroupType
+    {
+        public const int voltage_signal = 0;
+        public const int current_signal = 1;
+    }
+
     /// <summary>
     /// EnumAccessor.GetString does not search these child items.
     /// </summary>
