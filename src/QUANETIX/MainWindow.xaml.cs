@@ -22,6 +22,7 @@ namespace QUANETIX
         public MainWindow()
         {
             InitializeComponent();
+            updateMenu();
         }
 
         /// <summary>
@@ -86,6 +87,8 @@ namespace QUANETIX
             ChangeLanguageDialog dialog = new ChangeLanguageDialog();
             dialog.Owner = this;
             dialog.ShowDialog();
+            // Texts read once at construction follow the new language in a new view.
+            showView(currentView);
         }
     }
 }

@@ -82,9 +82,9 @@ namespace QUANETIX.Controls
                 input.Text = "----";
                 adc.Text = "----";
                 reference.Text = "----";
-                point.inputValue = double.NaN;
-                point.measuredValue = double.NaN;
-                point.referenceVoltage = double.NaN;
+                calibPoint.inputValue = double.NaN;
+                calibPoint.measuredValue = double.NaN;
+                calibPoint.referenceVoltage = double.NaN;
                 groupBox.Background = Brushes.Transparent;
             }
         }
