@@ -24,8 +24,8 @@ namespace AppLib.Lib.Protocol.Sea
 		public const byte SLAVE_START = 0xA4;
 
 		/// <summary>
-		/// Frames reach 1038 bytes (a 1024-byte log chunk); a longer length field marks a false
-		/// start byte.
+		/// Frames reach 1038 bytes (a 1024-byte log chunk); a length field giving a frame above
+		/// this bound marks a false start byte.
 		/// </summary>
 		public const int MAX_FRAME_SIZE = 4096;
 
