@@ -276,7 +276,9 @@ namespace QUANETIX
         {
             takeConfig();
             var dlg = new EnableDialog(config!.EnabledUser) { Owner = this };
-            if (dlg.ShowDialog() == true)
+            dlg.ShowDialog();
+            // Cancel leaves EnabledFunctions as it was given.
+            if (dlg.EnabledFunctions != config.EnabledUser)
             {
                 config.EnabledUser = dlg.EnabledFunctions;
                 config.SetFlagsFromEnabledFunctions(false);
@@ -574,9 +576,16 @@ namespace QUANETIX
         public async void SetGenerator(GeneratorParams genParam)
         {
             generator = genParam;
-            if (protocol != null)
+            try
             {
-                await protocol.CmdGenerator(genParam.Mode, genParam.Data, genParam.Offset, genParam.T1, genParam.T2, genParam.Input, cancel!.Token);
+                if (protocol != null)
+                {
+                    await protocol.CmdGenerator(genParam.Mode, genParam.Data, genParam.Offset, genParam.T1, genParam.T2, genParam.Input, cancel!.Token);
+                }
+            }
+            catch (Exception ex)
+            {
+                AppLog.Write(ex);
             }
         }
 
@@ -590,9 +599,16 @@ namespace QUANETIX
             string userPassword = this.config?.UserPassword ?? "";
             this.config = config;
             config.UserPassword = userPassword;
-            if (connected)
+            try
             {
-                await writeConfig();
+                if (connected)
+                {
+                    await writeConfig();
+                }
+            }
+            catch (Exception ex)
+            {
+                AppLog.Write(ex);
             }
         }
 
