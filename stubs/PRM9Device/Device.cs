@@ -4,8 +4,13 @@
  * frames and answers A4 frames with the frame code of AppLib's A3A4Protocol, and shapes each reply
  * exactly as the parsing classes in src/PRM9_mobile/Objects read it (reply command = request | 0x80;
  * replies parsed by PRM9AuthCommand classes start with an auth status byte, 0 = authorized).
- * It answers INFO, AUTH, IO_REPORT, CFG_READ, CFG_WRITE and SERVICE; other commands get no answer.
- * Everything it holds (pages, login, generator) lives in memory for as long as the object.
+ * It answers INFO, AUTH, IO_REPORT, CALIB, CFG_READ, CFG_WRITE, SERVICE, LOG_INFO, LOG_READ and
+ * BRIDGE, and WRITE_DATA and WRITE_END while the answering unit is in its bootloader; other
+ * commands get no answer. It plays the two processors of the device, the I/O unit and the control
+ * unit behind it: BRIDGE makes INFO, SERVICE (then without a token) and the writes reach the
+ * control unit, and the bootloader service mode and the writes replace a unit's firmware version
+ * the way UpdateWindow drives it. Everything it holds (pages, login, generator, firmware images,
+ * the event-log area) lives in memory for as long as the object.
  */
 using System.IO.Ports;
 using AppLib.Lib.Protocol.Sea;
@@ -38,6 +43,11 @@ namespace PRM9Device
 		/// </summary>
 		public byte[] Config;
 
+		/// <summary>
+		/// The event-log area LOG_READ serves; null gives erased flash (0xFF) of a few blocks.
+		/// </summary>
+		public byte[] LogImage;
+
 		public int BaudRate = 115200;
 
 		/// <summary>
@@ -50,14 +60,22 @@ namespace PRM9Device
 	{
 		public const uint IO_NUMBER = 0x0055AE97;
 		public const uint CONTROL_NUMBER = 0x0055AE89;
+		public const uint IO_BOOTLOADER_NUMBER = 0xFE55AE97;
+		public const uint CONTROL_BOOTLOADER_NUMBER = 0xFE55AE89;
 		public const byte PROTOCOL_VERSION = 1;
 
 		const byte CMD_INFO = 0x03;
 		const byte CMD_AUTH = 0x11;
 		const byte CMD_IO_REPORT = 0x13;
+		const byte CMD_CALIB = 0x19;
 		const byte CMD_CFG_READ = 0x20;
 		const byte CMD_CFG_WRITE = 0x21;
+		const byte CMD_LOG_INFO = 0x28;
+		const byte CMD_LOG_READ = 0x29;
 		const byte CMD_SERVICE = 0x30;
+		const byte CMD_WRITE_DATA = 0x36;
+		const byte CMD_WRITE_END = 0x38;
+		const byte CMD_BRIDGE = 0x71;
 
 		/// <summary>
 		/// Login levels as CmdAuthResp.CmdAuthResult numbers them.
@@ -75,6 +93,14 @@ namespace PRM9Device
 		const byte PAGE_CALIB = 0x80;
 		const byte PAGE_SERVICE_CALIB = 0x81;
 
+		/// <summary>
+		/// The calibration pages start as erased flash of the size of the blocks PRM9Calib and
+		/// PRM9ServiceCalib write, so a read returns data that does not check out.
+		/// </summary>
+		const int PAGE_CALIB_SIZE = 192;
+		const int PAGE_SERVICE_CALIB_SIZE = 124;
+
+		const byte MODE_BOOTLOADER = 6;
 		const byte MODE_RESET = 0x4C;
 		const byte MODE_DEFAULT_CONFIG = 0xCC;
 		const byte MODE_GENERATOR_FIRST = 209;
@@ -82,15 +108,79 @@ namespace PRM9Device
 		const byte MODE_GENERATOR_OFF = 210;
 
 		/// <summary>
+		/// The generator mode whose level is its data (plus the offset); the other modes give the
+		/// offset alone.
+		/// </summary>
+		const byte MODE_GENERATOR_CONSTANT = 209;
+
+		/// <summary>
 		/// The set-point floats of an I/O report, AinSetp .. OffSetp.
 		/// </summary>
 		const int SETPOINT_COUNT = 7;
+
+		/// <summary>
+		/// The floats of an I/O report between FlagsControl and AinSen (VIn .. CurrPercentB), and
+		/// after AinSen (InvSen .. NolinSen).
+		/// </summary>
+		const int FLOATS_BEFORE_SENSOR = 13;
+		const int FLOATS_AFTER_SENSOR = 4;
+
+		/// <summary>
+		/// The reference voltage each calibration measurement comes with.
+		/// </summary>
+		const float CALIB_VDDA = 3.3f;
+
+		/// <summary>
+		/// WRITE_END at this address starts the written image; the status CmdWriteData takes as
+		/// success.
+		/// </summary>
+		const uint START_ADDRESS = 0xA4495E17;
+		const byte WRITE_OK = 0x11;
+		const byte WRITE_FAILED = 0x00;
+
+		/// <summary>
+		/// An image's AppVersion, little-endian at this offset of the header XbinInfo reads.
+		/// </summary>
+		const int IMAGE_VERSION_OFFSET = 48;
+
+		/// <summary>
+		/// The log area's place in the flash; LOG_READ sends at most LOG_CHUNK bytes a reply.
+		/// </summary>
+		const uint LOG_BLOCK_SIZE = 4096;
+		const int LOG_ERASED_BLOCKS = 4;
+		const uint LOG_OFFSET = 0x80000;
+		const uint FLASH_SIZE = 0x100000;
+		const byte LOG_VALID = 0x01;
+		const int LOG_CHUNK = 1024;
+		const byte CHUNK_OK = 0x00;
+
+		/// <summary>
+		/// One processor's firmware: the version it reports and the image the writes build.
+		/// </summary>
+		class Unit
+		{
+			public uint Number;
+			public uint BootloaderNumber;
+			public uint Version;
+			public bool InBootloader;
+			public byte[] Image = Array.Empty<byte>();
+
+			public uint ProductNumber => InBootloader ? BootloaderNumber : Number;
+		}
 
 		readonly string portName;
 		readonly DeviceOptions options;
 		readonly byte[] defaultConfig;
 		readonly Dictionary<byte, byte[]> pages = new Dictionary<byte, byte[]>();
 		readonly Random random = new Random();
+		readonly byte[] logArea;
+		readonly Unit io;
+		readonly Unit control;
+
+		/// <summary>
+		/// Set by BRIDGE: requests then reach the control unit.
+		/// </summary>
+		bool bridge;
 
 		uint authToken;
 		byte loginLevel = LEVEL_NONE;
@@ -112,8 +202,18 @@ namespace PRM9Device
 			this.options = options ?? new DeviceOptions();
 			defaultConfig = this.options.Config ?? DefaultConfig.Build();
 			pages[PAGE_CONFIG] = (byte[])defaultConfig.Clone();
-			pages[PAGE_CALIB] = Array.Empty<byte>();
-			pages[PAGE_SERVICE_CALIB] = Array.Empty<byte>();
+			pages[PAGE_CALIB] = erased(PAGE_CALIB_SIZE);
+			pages[PAGE_SERVICE_CALIB] = erased(PAGE_SERVICE_CALIB_SIZE);
+			logArea = this.options.LogImage ?? erased(LOG_ERASED_BLOCKS * (int)LOG_BLOCK_SIZE);
+			io = new Unit { Number = IO_NUMBER, BootloaderNumber = IO_BOOTLOADER_NUMBER, Version = this.options.Version };
+			control = new Unit { Number = CONTROL_NUMBER, BootloaderNumber = CONTROL_BOOTLOADER_NUMBER, Version = this.options.ControlVersion };
+		}
+
+		static byte[] erased(int size)
+		{
+			var data = new byte[size];
+			Array.Fill(data, (byte)0xFF);
+			return data;
 		}
 
 		/// <summary>
@@ -228,6 +328,9 @@ namespace PRM9Device
 				case CMD_IO_REPORT:
 					ioReport(request, reply);
 					break;
+				case CMD_CALIB:
+					calib(request, reply);
+					break;
 				case CMD_CFG_READ:
 					cfgRead(request, reply);
 					break;
@@ -237,6 +340,21 @@ namespace PRM9Device
 				case CMD_SERVICE:
 					service(request, reply);
 					break;
+				case CMD_LOG_INFO:
+					logInfo(request, reply);
+					break;
+				case CMD_LOG_READ:
+					logRead(request, reply);
+					break;
+				case CMD_BRIDGE:
+					bridgeCommand(request, reply);
+					break;
+				case CMD_WRITE_DATA:
+				case CMD_WRITE_END:
+					if (!unit.InBootloader)
+						goto default;
+					write(cmd, request, reply);
+					break;
 				default:
 					log($"0x{cmd:X2} not answered");
 					return null;
@@ -245,20 +363,26 @@ namespace PRM9Device
 		}
 
 		/// <summary>
+		/// The unit requests reach: the control unit while bridged.
+		/// </summary>
+		Unit unit => bridge ? control : io;
+
+		/// <summary>
 		/// The request's protocol byte, product number, version and variant describe the PC and
-		/// change nothing here.
+		/// change nothing here. The answering unit's number (its bootloader number while in it)
+		/// and version lead; the control unit's follow.
 		/// </summary>
 		void info(ByteBuffer reply)
 		{
-			log("INFO");
+			log($"INFO 0x{unit.ProductNumber:X8}");
 			reply.Write(PROTOCOL_VERSION);
-			reply.Write_BE(IO_NUMBER);
-			reply.Write_BE(options.Version);
+			reply.Write_BE(unit.ProductNumber);
+			reply.Write_BE(unit.Version);
 			reply.Write(options.HwVariant);
 			reply.Write_ZeroString(options.SerialNumber, 16);
 			reply.Write(new byte[16]); // abilities
-			reply.Write_BE(CONTROL_NUMBER);
-			reply.Write_BE(options.ControlVersion);
+			reply.Write_BE(control.ProductNumber);
+			reply.Write_BE(control.Version);
 			reply.Write(loginLevel);
 		}
 
@@ -305,8 +429,9 @@ namespace PRM9Device
 
 		/// <summary>
 		/// Request: token, 16-bit interval. Reply: auth status and the report CmdIoReportResp reads
-		/// (version byte, five 32-bit words, 29 floats); the seven set-points follow the generator
-		/// offset (16384 = 100 %, held as the fraction 1.0), the rest is zero.
+		/// (version byte, five 32-bit words, 29 floats); the seven set-points and the sensor
+		/// position (AinSen) follow the generator level (16384 = 100 %, held as the fraction 1.0),
+		/// the rest is zero.
 		/// </summary>
 		void ioReport(ByteBuffer request, ByteBuffer reply)
 		{
@@ -317,7 +442,8 @@ namespace PRM9Device
 				return;
 			}
 			reply.Write(AUTH_OK);
-			float setpoint = (short)generatorOffset / 16384.0f;
+			int level = (short)generatorOffset + (generatorMode == MODE_GENERATOR_CONSTANT ? (short)generatorData : 0);
+			float setpoint = level / 16384.0f;
 
 			reply.Write((byte)0); // Version
 			reply.Write_BE(0u); // TimestampIO
@@ -329,8 +455,35 @@ namespace PRM9Device
 				reply.Write_BE(0.0f); // V12P, V12M, McuUcc, TemperatureIO
 			reply.Write_BE(0u); // TimestampControl
 			reply.Write_BE(0u); // FlagsControl
-			for (int i = 0; i < 18; i++)
-				reply.Write_BE(0.0f); // VIn .. NolinSen
+			for (int i = 0; i < FLOATS_BEFORE_SENSOR; i++)
+				reply.Write_BE(0.0f); // VIn .. CurrPercentB
+			reply.Write_BE(setpoint); // AinSen
+			for (int i = 0; i < FLOATS_AFTER_SENSOR; i++)
+				reply.Write_BE(0.0f); // InvSen .. NolinSen
+		}
+
+		/// <summary>
+		/// Request: token, mode byte (0x5A = on), analog-input-current byte, DAC output (float),
+		/// LED levels. Reply: auth status, the mode byte, then value and reference voltage of the
+		/// analog input, I1, I2 and Vin (floats). The DAC output is looped onto all four inputs,
+		/// which measure it as it is.
+		/// </summary>
+		void calib(ByteBuffer request, ByteBuffer reply)
+		{
+			bool ok = checkToken(request);
+			byte mode = request.Read_Byte();
+			request.Read_Byte();
+			float dacOut = request.Read_Single_BE();
+			log($"CALIB mode 0x{mode:X2} DAC {dacOut}{(ok ? "" : " bad token")}");
+			reply.Write(ok ? AUTH_OK : AUTH_BAD_TOKEN);
+			if (!ok)
+				return;
+			reply.Write(mode);
+			for (int i = 0; i < 4; i++)
+			{
+				reply.Write_BE(dacOut);
+				reply.Write_BE(CALIB_VDDA);
+			}
 		}
 
 		/// <summary>
@@ -367,18 +520,28 @@ namespace PRM9Device
 		}
 
 		/// <summary>
-		/// Request: token, mode, 16-bit data; the generator modes add offset, T1, T2 (floats) and
-		/// input. Reply: auth status, mode, data. Reset stops the generator; the default
-		/// configuration puts the preloaded page 0 back.
+		/// Request: token (none to the control unit), mode, 16-bit data; the generator modes add
+		/// offset, T1, T2 (floats) and input. Reply: auth status, mode, data. Reset stops the
+		/// generator; the default configuration puts the preloaded page 0 back; the bootloader mode
+		/// puts the answering unit into its bootloader with an empty image (the I/O unit restarts,
+		/// which ends the login).
 		/// </summary>
 		void service(ByteBuffer request, ByteBuffer reply)
 		{
-			bool ok = checkToken(request);
+			bool ok = bridge || checkToken(request);
 			byte mode = request.Read_Byte();
 			ushort data = request.Read_UInt16_BE();
 			if (ok)
 			{
-				if (mode >= MODE_GENERATOR_FIRST && mode <= MODE_GENERATOR_LAST)
+				if (mode == MODE_BOOTLOADER)
+				{
+					unit.InBootloader = true;
+					unit.Image = Array.Empty<byte>();
+					if (unit == io)
+						logout();
+					log($"SERVICE bootloader 0x{unit.ProductNumber:X8}");
+				}
+				else if (mode >= MODE_GENERATOR_FIRST && mode <= MODE_GENERATOR_LAST)
 				{
 					generatorMode = mode;
 					generatorData = data;
@@ -415,6 +578,102 @@ namespace PRM9Device
 			reply.Write(ok ? AUTH_OK : AUTH_BAD_TOKEN);
 			reply.Write(mode);
 			reply.Write(data);
+		}
+
+		void logout()
+		{
+			authToken = 0;
+			loginLevel = LEVEL_NONE;
+		}
+
+		/// <summary>
+		/// Request: token, lock byte (ignored). Reply: auth status, flags (bit 0 = valid), block
+		/// size, flash size, log offset and log size.
+		/// </summary>
+		void logInfo(ByteBuffer request, ByteBuffer reply)
+		{
+			bool ok = checkToken(request);
+			log($"LOG_INFO{(ok ? "" : " bad token")}");
+			reply.Write(ok ? AUTH_OK : AUTH_BAD_TOKEN);
+			if (!ok)
+				return;
+			reply.Write(LOG_VALID);
+			reply.Write_BE(LOG_BLOCK_SIZE);
+			reply.Write_BE(FLASH_SIZE);
+			reply.Write_BE(LOG_OFFSET);
+			reply.Write_BE((uint)logArea.Length);
+		}
+
+		/// <summary>
+		/// Request: token, flash address, 16-bit size. Reply: auth status, address, size (at most
+		/// LOG_CHUNK), chunk status, the bytes; flash outside the log area reads erased.
+		/// </summary>
+		void logRead(ByteBuffer request, ByteBuffer reply)
+		{
+			bool ok = checkToken(request);
+			uint address = request.Read_UInt32_BE();
+			int size = Math.Min((int)request.Read_UInt16_BE(), LOG_CHUNK);
+			log($"LOG_READ 0x{address:X8} {size} bytes{(ok ? "" : " bad token")}");
+			reply.Write(ok ? AUTH_OK : AUTH_BAD_TOKEN);
+			if (!ok)
+				return;
+			reply.Write_BE(address);
+			reply.Write_BE((ushort)size);
+			reply.Write(CHUNK_OK);
+			for (int i = 0; i < size; i++)
+			{
+				long index = (long)address - LOG_OFFSET + i;
+				reply.Write(index >= 0 && index < logArea.Length ? logArea[index] : (byte)0xFF);
+			}
+		}
+
+		/// <summary>
+		/// Request: token, enable byte (0 = off). Reply: auth status, the enable byte.
+		/// </summary>
+		void bridgeCommand(ByteBuffer request, ByteBuffer reply)
+		{
+			bool ok = checkToken(request);
+			byte enable = request.Read_Byte();
+			if (ok)
+				bridge = enable != 0;
+			log($"BRIDGE {(bridge ? "on" : "off")}{(ok ? "" : " bad token")}");
+			reply.Write(ok ? AUTH_OK : AUTH_BAD_TOKEN);
+			reply.Write(enable);
+		}
+
+		/// <summary>
+		/// Request: address, then for WRITE_DATA the bytes to store there in the unit's image.
+		/// Reply (no auth status): address, status. WRITE_END at START_ADDRESS starts the image:
+		/// the unit leaves its bootloader and reports the image's AppVersion (the I/O unit restarts,
+		/// which ends the login).
+		/// </summary>
+		void write(byte cmd, ByteBuffer request, ByteBuffer reply)
+		{
+			uint address = request.Read_UInt32_BE();
+			byte status = WRITE_OK;
+			if (cmd == CMD_WRITE_DATA)
+			{
+				int end = (int)address + request.Available;
+				if (unit.Image.Length < end)
+					Array.Resize(ref unit.Image, end);
+				request.Read(unit.Image, (int)address, request.Available);
+				log($"WRITE_DATA 0x{address:X8}");
+			}
+			else if (address == START_ADDRESS && unit.Image.Length >= IMAGE_VERSION_OFFSET + 4)
+			{
+				unit.Version = ByteBuffer.Get_UInt32_LE(unit.Image, IMAGE_VERSION_OFFSET);
+				unit.InBootloader = false;
+				if (unit == io)
+					logout();
+				log($"WRITE_END start 0x{unit.ProductNumber:X8} version 0x{unit.Version:X8}");
+			}
+			else
+			{
+				status = WRITE_FAILED;
+				log($"WRITE_END 0x{address:X8} not started");
+			}
+			reply.Write_BE(address);
+			reply.Write(status);
 		}
 
 		void log(string text)

@@ -17,6 +17,7 @@ namespace PRM9Device
 			"  --control-version V      control board version, same forms\n" +
 			"  --password TEXT          password for Service level (default \"service\")\n" +
 			"  --config FILE            page 0 (configuration) bytes to start with\n" +
+			"  --log FILE               event-log area bytes (default: erased flash of 4 blocks)\n" +
 			"  --quiet                  no line per request";
 
 		static async Task<int> Main(string[] args)
@@ -39,6 +40,7 @@ namespace PRM9Device
 						case "--control-version": options.ControlVersion = parseVersion(args[++i]); break;
 						case "--password": options.Password = args[++i]; break;
 						case "--config": options.Config = File.ReadAllBytes(args[++i]); break;
+						case "--log": options.LogImage = File.ReadAllBytes(args[++i]); break;
 						case "--quiet": options.Log = null; break;
 						default: throw new ArgumentException($"unknown option {args[i]}");
 					}

@@ -1,7 +1,8 @@
 /*
  * PRM9Config below the UI: readConfig on a device page built here field by field, the JSON form
- * and clone keeping every field, and the version 1 flag conversion of both readers. writeConfig
- * and the access checks read App (a WPF Application), so these tests stay off them.
+ * and clone keeping every field, the version 1 flag conversion of both readers, and the two
+ * configuration files shipped for the service calibration. writeConfig and the access checks read
+ * App (a WPF Application), so these tests stay off them.
  */
 using System.Linq;
 using JsonLParser;
@@ -159,6 +160,17 @@ namespace QUANETIX.Tests
 
             // Without the header the type and version defaults make the file invalid.
             Assert.False(PRM9Config.FromJson(JsonValue.CreateObject()).IsValid());
+        }
+
+        [Fact]
+        public void ShippedConfigFilesAreValid_AndTheDefaultOneIsInToJsonsFormat()
+        {
+            JsonValue load(string name) => JsonParser.ParseCompatible(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, name)), false)!;
+            var defaultJson = load("default_config.json");
+
+            Assert.True(PRM9Config.FromJson(defaultJson).IsValid());
+            Assert.Equal(defaultJson.ToString(), PRM9Config.FromJson(defaultJson).ToJson().ToString());
+            Assert.True(PRM9Config.FromJson(load("lvdt_config.json")).IsValid());
         }
     }
 }

@@ -17,7 +17,7 @@ namespace QUANETIX.Tests
         /// <summary>
         /// A 600-byte image with the header XbinInfo reads: AppId at 44, AppVersion at 48.
         /// </summary>
-        static byte[] Image(uint appId, uint appVersion)
+        internal static byte[] Image(uint appId, uint appVersion)
         {
             var data = new byte[600];
             BitConverter.GetBytes(appId).CopyTo(data, 44);

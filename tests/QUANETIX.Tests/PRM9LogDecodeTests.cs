@@ -12,7 +12,7 @@ namespace QUANETIX.Tests
 {
     public class PRM9LogDecodeTests
     {
-        static ByteBuffer BlockHeader(uint magic, uint block, uint hours)
+        internal static ByteBuffer BlockHeader(uint magic, uint block, uint hours)
         {
             var b = new ByteBuffer();
             b.Write(magic);
@@ -21,13 +21,13 @@ namespace QUANETIX.Tests
             return b;
         }
 
-        static void Record(ByteBuffer b, PRM9LogDecode.RecType type, ByteBuffer body)
+        internal static void Record(ByteBuffer b, PRM9LogDecode.RecType type, ByteBuffer body)
         {
             b.Write((ushort)(((int)type << 11) | body.Count));
             b.Write(body.ToArray());
         }
 
-        static ByteBuffer Body(params object[] fields)
+        internal static ByteBuffer Body(params object[] fields)
         {
             var b = new ByteBuffer();
             foreach (var f in fields)
@@ -44,7 +44,7 @@ namespace QUANETIX.Tests
             return b;
         }
 
-        static List<string> ReadAll(PRM9LogDecode log)
+        internal static List<string> ReadAll(PRM9LogDecode log)
         {
             var json = new List<string>();
             ILogRecord rec;
