@@ -282,13 +282,7 @@ namespace PRM9Device
 			while (true)
 			{
 				token.ThrowIfCancellationRequested();
-				int count = port.BytesToRead;
-				if (count > 0)
-				{
-					var chunk = new byte[count];
-					int read = port.Read(chunk, 0, count);
-					input.AddRange(chunk.AsSpan(0, read));
-				}
+				A3A4Protocol.ReadAvailable(port, input);
 
 				byte[] frame;
 				while ((frame = A3A4Protocol.TakeFrame(input, A3A4Protocol.MASTER_START)) != null)

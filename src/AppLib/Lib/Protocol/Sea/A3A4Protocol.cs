@@ -122,6 +122,20 @@ namespace AppLib.Lib.Protocol.Sea
 			return null;
 		}
 
+		/// <summary>
+		/// Appends the bytes that wait in the port to input, without blocking.
+		/// </summary>
+		public static void ReadAvailable(SerialPort port, List<byte> input)
+		{
+			int count = port.BytesToRead;
+			if (count > 0)
+			{
+				var chunk = new byte[count];
+				int read = port.Read(chunk, 0, count);
+				input.AddRange(chunk.AsSpan(0, read));
+			}
+		}
+
 		//------------------------------------------------------------------------------
 		// Master
 
@@ -197,13 +211,7 @@ namespace AppLib.Lib.Protocol.Sea
 			while (true)
 			{
 				token.ThrowIfCancellationRequested();
-				int count = port.BytesToRead;
-				if (count > 0)
-				{
-					var chunk = new byte[count];
-					int read = port.Read(chunk, 0, count);
-					input.AddRange(chunk.AsSpan(0, read));
-				}
+				ReadAvailable(port, input);
 
 				byte[] frame;
 				while ((frame = TakeFrame(input, SLAVE_START)) != null)
