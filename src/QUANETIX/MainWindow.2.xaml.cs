@@ -276,9 +276,10 @@ namespace QUANETIX
         {
             takeConfig();
             var dlg = new EnableDialog(config!.EnabledUser) { Owner = this };
+            // Cancel leaves EnabledFunctions as the constructor's init left it.
+            uint given = dlg.EnabledFunctions;
             dlg.ShowDialog();
-            // Cancel leaves EnabledFunctions as it was given.
-            if (dlg.EnabledFunctions != config.EnabledUser)
+            if (dlg.EnabledFunctions != given)
             {
                 config.EnabledUser = dlg.EnabledFunctions;
                 config.SetFlagsFromEnabledFunctions(false);
@@ -308,6 +309,7 @@ namespace QUANETIX
                 if (loaded != null)
                 {
                     trackedControl = null;
+                    loaded.UserPassword = config?.UserPassword ?? "";
                     config = loaded;
                     showView(connected ? currentView : "TableView");
                 }
@@ -348,7 +350,8 @@ namespace QUANETIX
 
         private void UpdateFirmware_Click(object sender, RoutedEventArgs e)
         {
-            showDeviceDialog(new UpdateWindow(protocol!, password));
+            // A blank password logged in as "~~user~~" (LoginDialog.doLogin).
+            showDeviceDialog(new UpdateWindow(protocol!, string.IsNullOrWhiteSpace(password) ? "~~user~~" : password));
             // The device restarts after an update.
             disconnect();
         }
@@ -469,7 +472,8 @@ namespace QUANETIX
                 ? (can ? new ServiceCanFlowControl() : new ServiceFlowControl())
                 : (can ? new UserCanFlowControl() : new UserFlowControl());
             flow.Command = new ViewCommand(this);
-            flow.FlowCharButtonState.SetEnabled(config!);
+            // The buttons register in their own Loaded, which runs after the flow chart's.
+            flow.Loaded += (s, e) => Dispatcher.BeginInvoke(() => flow.FlowCharButtonState.SetEnabled(config!));
             return flow;
         }
 

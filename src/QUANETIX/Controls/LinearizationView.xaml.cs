@@ -743,8 +743,6 @@ namespace QUANETIX.Controls
             bool enable = ValueAccessor.GetValue<bool>(config, nltEnableProperty, false);
             linEnable.IsChecked = enable;
 
-            updateFromText();
-
             cfgTracker.CfgTrackerStart(this);
 
             reset();
