@@ -108,10 +108,12 @@ namespace PRM9Device
 		const byte MODE_GENERATOR_OFF = 210;
 
 		/// <summary>
-		/// The generator mode whose level is its data (plus the offset); the other modes give the
-		/// offset alone.
+		/// The generator modes whose level is their data plus the offset (210 with data 0 is the
+		/// service wizard's stop); 211 gives 0, and 212 and 213 give the offset alone (no waveform
+		/// is shaped).
 		/// </summary>
 		const byte MODE_GENERATOR_CONSTANT = 209;
+		const byte MODE_GENERATOR_ZERO = 211;
 
 		/// <summary>
 		/// The set-point floats of an I/O report, AinSetp .. OffSetp.
@@ -173,6 +175,11 @@ namespace PRM9Device
 		readonly byte[] defaultConfig;
 		readonly Dictionary<byte, byte[]> pages = new Dictionary<byte, byte[]>();
 		readonly Random random = new Random();
+
+		/// <summary>
+		/// The device time of the I/O reports: milliseconds since the stand-in was made.
+		/// </summary>
+		readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
 		readonly byte[] logArea;
 		readonly Unit io;
 		readonly Unit control;
@@ -423,9 +430,9 @@ namespace PRM9Device
 
 		/// <summary>
 		/// Request: token, 16-bit interval. Reply: auth status and the report CmdIoReportResp reads
-		/// (version byte, five 32-bit words, 29 floats); the seven set-points and the sensor
-		/// position (AinSen) follow the generator level (16384 = 100 %, held as the fraction 1.0),
-		/// the rest is zero.
+		/// (version byte, five 32-bit words, 29 floats); TimestampIO is the clock, the seven
+		/// set-points and the sensor position (AinSen) follow the generator level (16384 = 100 %,
+		/// held as the fraction 1.0), the rest is zero.
 		/// </summary>
 		void ioReport(ByteBuffer request, ByteBuffer reply)
 		{
@@ -436,11 +443,12 @@ namespace PRM9Device
 				return;
 			}
 			reply.Write(AUTH_OK);
-			int level = (short)generatorOffset + (generatorMode == MODE_GENERATOR_CONSTANT ? (short)generatorData : 0);
+			int level = generatorMode == MODE_GENERATOR_ZERO ? 0
+				: (short)generatorOffset + (generatorMode == MODE_GENERATOR_CONSTANT || generatorMode == MODE_GENERATOR_OFF ? (short)generatorData : 0);
 			float setpoint = level / 16384.0f;
 
 			reply.Write((byte)0); // Version
-			reply.Write_BE(0u); // TimestampIO
+			reply.Write_BE((uint)clock.ElapsedMilliseconds); // TimestampIO
 			reply.Write_BE(0u); // FlagsIO
 			reply.Write_BE(0u); // UpTime
 			for (int i = 0; i < SETPOINT_COUNT; i++)
