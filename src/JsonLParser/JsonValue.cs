@@ -184,9 +184,9 @@ namespace JsonLParser
                 case JsonType.TYPE_BOOLEAN:
                     return (bool)value;
                 case JsonType.TYPE_ARRAY:
-                    return array.Count == 0;
+                    return array.Count != 0;
                 case JsonType.TYPE_OBJECT:
-                    return items.Count == 0;
+                    return items.Count != 0;
                 case JsonType.TYPE_STRING:
                     {
                         // The lowercased text must match true, on or 1, so "ON" gives true and
@@ -353,7 +353,7 @@ namespace JsonLParser
             switch (Type)
             {
                 case JsonType.TYPE_NUMBER:
-                    // Numbers go through formatNumber, so 1/3 comes back as "0.333333333333".
+                    // Numbers go through formatNumber, so 1/3 comes back as "0.3333333333333333".
                     return formatNumber((double)value);
                 case JsonType.TYPE_BOOLEAN:
                     return (bool)value ? "true" : "false";
@@ -479,7 +479,9 @@ namespace JsonLParser
                             next = false;
                         }
 
-                        buffer.Append('"').Append(item.Key).Append('"').Append(':');
+                        buffer.Append('"');
+                        escape(buffer, item.Key);
+                        buffer.Append('"').Append(':');
                         item.Value.ToString(buffer);
                     }
 
@@ -1400,9 +1402,9 @@ namespace JsonLParser
                 num = double.MaxValue;
             }
 
-            // G12 keeps twelve significant digits with an invariant decimal point, so 0.1 + 0.2 is
-            // written as 0.3 and 1e20 as 1E+20.
-            return num.ToString("G12", System.Globalization.CultureInfo.InvariantCulture);
+            // R keeps the shortest text that reads back as the same double, with an invariant
+            // decimal point, so MaxValue reads back exactly and 1e20 is written as 1E+20.
+            return num.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         /// <summary>

@@ -216,8 +216,9 @@ namespace UtilsLib
 								}
 								else
 								{
-									for (end_f = brace_num; end_f < start_num && !char.IsWhiteSpace(value[end_f]) && value[end_f] != ']'; end_f++) { }
-									if (end_f > brace_num) par.Add(value[brace_num..end_f]);
+									// Inside the placeholder a ']' is always the first of an escaped "]]".
+									for (end_f = brace_num; end_f < start_num && !char.IsWhiteSpace(value[end_f]); end_f++) { if (value[end_f] == ']') end_f++; }
+									if (end_f > brace_num) par.Add(value[brace_num..end_f].Replace("]]", "]"));
 									brace_num = end_f;
 								}
 							}

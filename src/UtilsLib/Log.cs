@@ -358,7 +358,7 @@ namespace UtilsLib
 
 		public static void DebugAssert(Exception ex)
 		{
-			if (ex != null && (((((uint)LogMode) | ((uint)SpecialLogMode)) & (uint)LogType.Assert) != (uint)LogType.Assert))
+			if (ex != null && (((((uint)LogMode) | ((uint)SpecialLogMode)) & (uint)LogType.Assert) == (uint)LogType.Assert))
 			{
 				Write(ex);
 				Trace.Assert(false, ex.Message);

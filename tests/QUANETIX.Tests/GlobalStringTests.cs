@@ -18,6 +18,7 @@ namespace QUANETIX.Tests
             };
 
             Assert.Equal("<a+b c>", GlobalString.Format("<[$Join a 'b c']>"));
+            Assert.Equal("a]b+c+]", GlobalString.Format("[$Join a]]b 'c']]]"));
             Assert.Equal("p=3.14", GlobalString.Format("p=[$Price:F2]", local));
             Assert.Equal("[$Join x] y", GlobalString.Format("[[$Join x] [$Join y]"));
             Assert.Equal("(a+b)", GlobalString.Format("([$Inner a b])", local));

@@ -20,6 +20,12 @@ namespace QUANETIX.Tests
             var again = JsonParser.Parse(root.ToString());
             Assert.Equal(root.ToString(), again.ToString());
             Assert.Equal("q\"\\\nA", again.GetString("s", null));
+
+            var numbers = JsonParser.Parse("{\"k\\\"ey\":0.30000000000000004,\"inf\":1}");
+            numbers["inf"] = new JsonValue(double.PositiveInfinity);
+            var written = JsonParser.Parse(numbers.ToString());
+            Assert.Equal(0.1 + 0.2, written["k\"ey"].GetNumber());
+            Assert.Equal(double.PositiveInfinity, written["inf"].GetNumber());
         }
 
         [Fact]

@@ -85,6 +85,19 @@ namespace QUANETIX.Tests
         }
 
         [Fact]
+        public void ConnectRecordWrittenBackReadsTheSame()
+        {
+            var b = BlockHeader(0x4C4F4731, 1, 0);
+            var rec = new PRM9Connect { Timestamp = 5, State = 2, Source = 1, Version = 0x01020304u, Date = "2024-05-06 07:08" };
+            Assert.True(rec.Write(b, 64));
+
+            var read = new PRM9LogDecode(new ByteBuffer(b.ToArray())).ReadLog() as PRM9Connect;
+
+            Assert.Equal(5u, read.Timestamp);
+            Assert.Equal(rec.JsonValue.ToString(), read.JsonValue.ToString());
+        }
+
+        [Fact]
         public void RecordHeaderHoldsTypeInTop5BitsAndSizeInLow11()
         {
             var type = PRM9LogDecode.ReadRecordHeader(new ByteBuffer(new byte[] { 0x50, 0x1C }), out var size);

@@ -94,6 +94,10 @@ namespace QUANETIX.Tests
             Assert.True(io.Authorized);
             Assert.Equal(0.5, io.InvSetp, 3);
             Assert.Equal(0.5, io.OffSetp, 3);
+
+            // The coil B byte of the control flags.
+            io.FlagsControl = 0x00030000;
+            Assert.Equal(CmdIoReportResp.FlagsEnum.FLG_COIL_B_OVER_CURRENT | CmdIoReportResp.FlagsEnum.FLG_COIL_B_DISCONNECTED, io.Flags & CmdIoReportResp.ERROR_FLAGS);
         }
 
         [Fact]

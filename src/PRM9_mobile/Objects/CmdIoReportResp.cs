@@ -105,11 +105,11 @@ namespace PRM9_mobile.Objects
    FLG_COIL_A_OVER_CURRENT    = 0x010000000000,
    FLG_COIL_A_DISCONNECTED    = 0x020000000000,
    /// <summary>
-   /// Built from the coil A flag shifted left by 16: 0x010000000000 &lt;&lt; 16 gives
-   /// 0x0100000000000000, which is bit 24 of FlagsControl.
+   /// Built from the coil A flag shifted left by 8: 0x010000000000 &lt;&lt; 8 gives
+   /// 0x01000000000000, which is bit 16 of FlagsControl, the coil B byte.
    /// </summary>
-   FLG_COIL_B_OVER_CURRENT    = 0x010000000000L << 16,
-   FLG_COIL_B_DISCONNECTED    = 0x020000000000L << 16,
+   FLG_COIL_B_OVER_CURRENT    = 0x010000000000L << 8,
+   FLG_COIL_B_DISCONNECTED    = 0x020000000000L << 8,
 
    FLG_COIL_A_BIT2            = 0x040000000000,
    FLG_COIL_A_BIT3            = 0x080000000000,

@@ -42,9 +42,9 @@ namespace PRM9_mobile.Objects
   public CmdCfg(ByteBuffer msg) : base(msg)
   {
    Page = msg.Read_Byte();
-   // Data is filled only when more than two bytes follow the page; otherwise it stays null, and
-   // CommandData then sends no data.
-   if (msg.Available > 2)
+   // Data is filled when any bytes follow the page; otherwise it stays null, and CommandData then
+   // sends no data.
+   if (msg.Available > 0)
     Data = msg.ToArray(msg.ReadIndex, msg.Available);
   }
 

@@ -349,10 +349,11 @@ namespace PRM9_mobile.Objects
         {
             int l1 = buffer.WriteIndex;
             base.WriteVirtual(buffer);
+            buffer.Write((UInt16)Timestamp);
             buffer.Write((byte)State);
             buffer.Write((byte)Source);
             buffer.Write(Version);
-            buffer.Write_ZeroString(Date ?? DateTime.Now.ToString());
+            buffer.Write_ZeroString(Date ?? DateTime.Now.ToString(), 20);
             length = buffer.WriteIndex - l1;
         }
     }
