@@ -133,7 +133,6 @@ namespace QUANETIX.Controls
         {
             CML.AppLog.Write("WritePressed");
             IsWritten = true;
-            WritePressed?.Invoke(this, EventArgs.Empty);
             // Each value passes its previous stored value to ParseDef as the fallback. The two
             // measurements are read back from the displayed text, so they carry the four-digit
             // rounding applied by setValue.
@@ -142,6 +141,7 @@ namespace QUANETIX.Controls
             calibPoint.measuredValue = Utils.ParseDef(adcMeasure.Text, calibPoint.measuredValue);
             // Redisplays the stored point as valid.
             SetCalibPoint(calibPoint, true);
+            WritePressed?.Invoke(this, EventArgs.Empty);
         }
 
         private void setValue(TextBlock text, double value)

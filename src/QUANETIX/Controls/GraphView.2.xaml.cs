@@ -32,8 +32,9 @@ namespace QUANETIX.Controls
 		// a nastavuje škálovací koeficienty pro jednotlivé kanály.
 		void startAxis()
 		{
-			// Span of the first channel's range; every later channel is scaled into it.
-			double axis0TotalHeight = 0;
+			// Span and minimum of the first selected channel's range; every later channel is scaled
+			// and shifted into it.
+			double axis0TotalHeight = 0, axis0Min = 0;
 			HashSet<string> axisNames = new HashSet<string>();
 
 			axisInfos.Clear();
@@ -61,17 +62,20 @@ namespace QUANETIX.Controls
 
 					// U prvního kanálu nastavme koeficient na velikost rozsahu primární osy
 					// Toho dosáhneme pomocí multiplikace – tím se hodnoty z tohoto kanálu přepočítají na rozsah primární osy.
-					if (i == 0)
+					if (axis0TotalHeight == 0)
 					{
 						// Example: channel 0 in % spans 250, factor 1; channel 1 with limits 0..10
-						// gets factor 250/10 = 25, so a reading of 4 is stored as 100.
+						// gets factor 250/10 = 25 and offset -125, so a reading of 4 is stored as
+						// -25, level with 4 on its own axis.
 						axis0TotalHeight = (max - min);
+						axis0Min = min;
 						chanelMultiply[i] = 1;
 					}
 					else
 					{
 						chanelMultiply[i] = axis0TotalHeight / (max - min);
 					}
+					chanelOffset[i] = axis0Min - min * chanelMultiply[i];
 
 					// Pokud má kanál stejnou jednotku jako předchozí, pak další osa nebude vytvořena.
 					if (!axisNames.Contains(unit))
@@ -174,8 +178,8 @@ namespace QUANETIX.Controls
 						DoubleAccessor? accessor = graphChanels[i].SelectedAccessor;
 						if (accessor is not null)
 						{
-							// A value that is not a double is stored as 0 times the factor.
-							values[i] = chanelMultiply[i] * (accessor.GetValue(io) as double?).GetValueOrDefault();
+							// A value that is not a double is stored as 0 on the channel's own axis.
+							values[i] = chanelMultiply[i] * (accessor.GetValue(io) as double?).GetValueOrDefault() + chanelOffset[i];
 
 							// Po připojení slideru nebo spuštění grafu aktualizujte názvy kanálů
 							if (setupLabels)
@@ -389,7 +393,8 @@ namespace QUANETIX.Controls
 			}
 			else
 			{
-				Dispatcher.Invoke(() =>
+				// Queued, so the width is read after the plot has applied the zoom.
+				Dispatcher.InvokeAsync(() =>
 				{
 					var ax = graph.Plot.BottomAxis.Dims as AxisDimensions;
 					if (ax is not null)

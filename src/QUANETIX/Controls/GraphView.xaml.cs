@@ -49,9 +49,11 @@ namespace QUANETIX.Controls
 		List<GraphChanel> graphChanels = new List<GraphChanel>();
 		List<TextBlock> graphLabels = new List<TextBlock>();
 		/// <summary>
-		/// Per-channel factor set by startAxis and applied to each value before it is stored.
+		/// Per-channel factor and offset set by startAxis and applied to each value before it is
+		/// stored.
 		/// </summary>
 		double[] chanelMultiply = new double[8];
+		double[] chanelOffset = new double[8];
 		List<AxisInfo> axisInfos = new List<AxisInfo>();
 		IIoReportNotification ioNotification;
 		ChartData Data;

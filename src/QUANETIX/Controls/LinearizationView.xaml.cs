@@ -76,8 +76,8 @@ namespace QUANETIX.Controls
         String nltEnableProperty = "";
 
         /// <summary>
-        /// clampRound limits converted values to this range; LoadConfig raises minValue to 0 in
-        /// positive-only mode.
+        /// clampRound limits converted values to this range; LoadConfig sets minValue to 0 in
+        /// positive-only mode and to -100 otherwise.
         /// </summary>
         double minValue = -100;
         double maxValue = 100;
@@ -727,8 +727,8 @@ namespace QUANETIX.Controls
             }
 
             pointsEditor.PositiveOnly = positiveOnly;
-            // minValue is only ever raised to 0 here, and the rulers are switched to a 0-based
-            // scale with a step of 10.
+            // Positive-only raises minValue to 0 and switches the rulers to a 0-based scale with a
+            // step of 10; otherwise the -100 limit and the rulers' default minimum come back.
             if (positiveOnly)
             {
                 minValue = 0;
@@ -737,6 +737,12 @@ namespace QUANETIX.Controls
 
                 verticalRuler.Minimum = 0;
                 verticalRuler.Step = 10;
+            }
+            else
+            {
+                minValue = -100;
+                horizontalRuler.ClearValue(HorizontalRuller.MinimumProperty);
+                verticalRuler.ClearValue(HorizontalRuller.MinimumProperty);
             }
 
             // A missing or unreadable property reads as false, leaving the curve switched off.

@@ -133,6 +133,9 @@ namespace QUANETIX.Controls {
 			var name = slider?.Name.Replace("slider", "") ?? "x0";
 			var tb = FindName($"text{name}") as TextBox;
 			if ((tb != null) && (slider != null)) {
+				// The copies below run this handler again for each sibling; only the outermost
+				// call clears the lock and raises ValueChanged.
+				bool wasLocked = lockChange;
 				try {
 					lockChange = true;
 					tb.Text = slider.Value.ToString(tb.Tag as string);
@@ -142,7 +145,7 @@ namespace QUANETIX.Controls {
 						var s = FindName($"slider{name[0]}{i}") as Slider;
 						if ((s != null) && (s.Value != slider.Value)) { s.Value = slider.Value; }
 					}
-				} finally { lockChange = false; doValueChange(); }
+				} finally { lockChange = wasLocked; doValueChange(); }
 			}
 		}
 		private void setControl(string name) {

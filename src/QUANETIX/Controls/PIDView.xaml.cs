@@ -121,6 +121,11 @@ namespace QUANETIX.Controls
                         pidb.Visibility = Visibility.Collapsed;
                         copyButtons.Visibility = Visibility.Collapsed;
                     }
+                    else
+                    {
+                        pidb.Visibility = Visibility.Visible;
+                        copyButtons.Visibility = Visibility.Visible;
+                    }
                     controlEnable.IsChecked = config.usePidCurrent;
                     controlEnable.IsEnabled = cfg.IsEnabled((uint)PRM9Config.StatusBit.CTRL_PID_CURRENT_ON);
                     pida.Caption = App.ResString("ControllerCoilA");

@@ -312,6 +312,7 @@ namespace QUANETIX.Controls
             }
             catch (Exception e)
             {
+                CML.AppLog.Write(e);
             }
         }
 

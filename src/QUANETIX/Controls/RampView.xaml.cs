@@ -78,8 +78,9 @@ namespace QUANETIX.Controls
             rampBUp.Value = config.Ramp.NegativeRampUp;
             rampBDown.Value = config.Ramp.NegativeRampDown;
 
-            // Only hides the B column here; contentGrid_SizeChanged reads config again and keeps
-            // columns 3 and 4 at zero width on later resizes.
+            // Hides the B column in single-coil mode and shows it again otherwise;
+            // contentGrid_SizeChanged reads config again and keeps columns 3 and 4 at zero width on
+            // later resizes.
             if(config.SingleCoilConfig == true)
             {
                 this.column3.Width = new GridLength(0);
@@ -90,6 +91,14 @@ namespace QUANETIX.Controls
                 this.labelSeconds3.Visibility = labelSeconds4.Visibility = Visibility.Collapsed;
                 this.sliderBUp.Visibility = Visibility.Collapsed;
                 this.sliderBDown.Visibility = Visibility.Collapsed;
+            }
+            else
+            {
+                this.column3.Width = this.column4.Width = this.column1.Width;
+                this.label3.Visibility = this.label4.Visibility = Visibility.Visible;
+                this.rampBUp.Visibility = this.rampBDown.Visibility = Visibility.Visible;
+                this.labelSeconds3.Visibility = labelSeconds4.Visibility = Visibility.Visible;
+                this.sliderBUp.Visibility = this.sliderBDown.Visibility = Visibility.Visible;
             }
             // Called last, after every control already holds the loaded values.
             cfgTracker.CfgTrackerStart(this);

@@ -59,9 +59,10 @@ namespace QUANETIX.Controls
         private List<TextBlock> labels = new List<TextBlock>();
 
         /// <summary>
-        /// Flags of the last report, so the status list is rebuilt only when they change.
+        /// Flags of the last report, so the status list is rebuilt only when they change; null
+        /// until the first report, which always builds it.
         /// </summary>
-        private PRM9_mobile.Objects.CmdIoReportResp.FlagsEnum lastFlags;
+        private PRM9_mobile.Objects.CmdIoReportResp.FlagsEnum? lastFlags;
 
         /// <summary>
         /// SingleCoilConfig at the time the rows were built; if the current value differs,
@@ -603,7 +604,7 @@ namespace QUANETIX.Controls
         /// <summary>
         /// Invoke runs the async delegate, which returns at its first await. About one second
         /// later, IoStartNotify registers IoNotification_OnIoReport with 1000 as its second
-        /// argument.
+        /// argument, unless the control was unloaded in the meantime.
         /// </summary>
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
@@ -616,7 +617,8 @@ namespace QUANETIX.Controls
                 {
                     await Task.Delay(1000);
 
-                    ioNotification.IoStartNotify(this.IoNotification_OnIoReport, 1000);
+                    if (IsLoaded)
+                        ioNotification.IoStartNotify(this.IoNotification_OnIoReport, 1000);
                 }
             ));
 

@@ -35,8 +35,8 @@ namespace QUANETIX.Controls
                     double s = this.ActualHeight / (maximum - minimum);
                     Line line = new Line
                     {
-                        Y1 = s * (minv - minimum) + 2.0,
-                        Y2 = s * (maxv - minimum) - 2.0,
+                        Y1 = this.ActualHeight - s * (minv - minimum) - 2.0,
+                        Y2 = this.ActualHeight - s * (maxv - minimum) + 2.0,
                         X1 = 1.5,
                         X2 = 1.5,
                         Stroke = Brushes.Black,

@@ -31,8 +31,8 @@ namespace QUANETIX.Controls
                     // before it.
                     double r = this.ActualWidth - 1.0;
                     Line line = new Line { 
-                        Y1 = s * (minv - minimum) + 2.0,
-                        Y2 = s * (maxv - minimum) - 2.0,
+                        Y1 = this.ActualHeight - s * (minv - minimum) - 2.0,
+                        Y2 = this.ActualHeight - s * (maxv - minimum) + 2.0,
                         X1 = r, X2 = r, 
                         Stroke = Brushes.Black,
                         StrokeThickness = 1.0,
