@@ -53,6 +53,9 @@ namespace QUANETIX.Tests
             var corrupted = buffer.ToArray();
             corrupted[20] ^= 0x40;
             Assert.False(new PRM9ServiceCalib().ReadBinary(new ByteBuffer(corrupted)));
+
+            Assert.Equal(PRM9ServiceCalib.STAMP, PRM9ServiceCalib.FromBinary(new ByteBuffer(buffer.ToArray())).Stamp);
+            Assert.Equal(0u, PRM9ServiceCalib.FromBinary(new ByteBuffer(corrupted)).Stamp);
         }
 
         [Fact]

@@ -24,7 +24,6 @@ namespace QUANETIX.Dialogs
         public EditBoolean(BoolAccessor boolAccessor, object obj)
         {
             InitializeComponent();
-            DataContext = this;
             this.obj = obj;
             accessor = boolAccessor;
             mainGroup.Header = App.ResString(accessor.Name);
@@ -33,10 +32,11 @@ namespace QUANETIX.Dialogs
             radioFalse.Content = accessor.False;
             radioTrue.Content = accessor.True;
             IsTrue = value;
-            // Both flags are set, so exactly one of the two buttons in group "Bool" starts
-            // checked.
+            // Both flags are set before the bindings read them, so exactly one of the two buttons
+            // in group "Bool" starts checked.
             IsFalse = !value;
             Result = value;
+            DataContext = this;
         }
 
         private void OK_Click(object sender, RoutedEventArgs e)

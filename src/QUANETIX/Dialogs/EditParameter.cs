@@ -59,9 +59,10 @@ namespace QUANETIX.Dialogs
             bool errored = false;
             try
             {
-                double val = Utils.ParseDef(valueEditor.Text, 0.0);
-                // The limits are inclusive: a value equal to min or max is accepted.
-                errored = val < minValidate || val > maxValidate;
+                double val = Utils.ParseDef(valueEditor.Text, Double.NaN);
+                // The limits are inclusive: a value equal to min or max is accepted. Text that
+                // does not parse gives NaN and is refused.
+                errored = Double.IsNaN(val) || val < minValidate || val > maxValidate;
             }
             catch
             {

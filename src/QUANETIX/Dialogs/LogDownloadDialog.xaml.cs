@@ -112,7 +112,7 @@ namespace QUANETIX.Dialogs
 				JsonValue jsonLog = JsonValue.CreateObject(
 					"sn", info.SerialNumber,
 					"version", PRM9LogDecode.VersionToString(info.ProductVersion),
-					"timestamp", DateTime.Now.ToString(@"yyyy-MM-dd\THH:mm:ss.fffZ"),
+					"timestamp", DateTime.UtcNow.ToString(@"yyyy-MM-dd\THH:mm:ss.fffZ"),
 					"file_version", fileVersion,
 					"Data", dataArray
 				);
@@ -143,7 +143,7 @@ namespace QUANETIX.Dialogs
 						var logBlock = JsonValue.CreateObject(
 							"device", info.SerialNumber,
 							"records", records,
-							"timestamp", DateTime.Now.ToString(@"yyyy-MM-dd\THH:mm:ss.fffZ")
+							"timestamp", DateTime.UtcNow.ToString(@"yyyy-MM-dd\THH:mm:ss.fffZ")
 						);
 
 						dataArray.Add(logBlock);

@@ -115,6 +115,7 @@ namespace QUANETIX.Dialogs
 			catch (Exception ex)
 			{
 				AppLog.Write(ex);
+				stateInfo.Content = App.ResString("LoginFailedTryAgain");
 			}
 			finally
 			{
@@ -137,11 +138,13 @@ namespace QUANETIX.Dialogs
 		}
 
 		/// <summary>
-		/// Enter in the password box takes the same path as clicking OK.
+		/// Enter in the password box takes the same path as clicking OK, and like the disabled OK
+		/// button does nothing while a login is pending.
 		/// </summary>
 		private void password_PasswordEntered(object sender, EventArgs e)
 		{
-			btnOk_Click(this, new RoutedEventArgs());
+			if (btnOk.IsEnabled)
+				btnOk_Click(this, new RoutedEventArgs());
 		}
 
 		private async void btnUserLogin_Click(object sender, RoutedEventArgs e)

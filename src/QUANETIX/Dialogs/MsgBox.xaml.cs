@@ -89,7 +89,7 @@ namespace QUANETIX.Dialogs
                     showButton(btnYes);
                     btnYes.IsDefault= true;
                     showButton(btnNo);
-                    btnCancel.IsCancel = true;
+                    btnNo.IsCancel = true;
                     break;
                 case MsgBoxStyle.YesNoCancel:
                     showButton(btnYes);

@@ -52,10 +52,10 @@ public partial class ServiceCalibDialog : Window
       }
 
     /// <summary>
-    /// Flags of the previous IO report. The state list is rebuilt only when a report's flags differ
-    /// from these.
+    /// Flags of the previous IO report, null before the first. The state list is rebuilt only when a
+    /// report's flags differ from these.
     /// </summary>
-    private CmdIoReportResp.FlagsEnum lastFlags;
+    private CmdIoReportResp.FlagsEnum? lastFlags;
     /// <summary>
     /// Calibration record read from config id 0x81, or a fresh one when that read fails. The coil
     /// radio buttons and a successful sensor calibration keep its SingleCoil and InvPolSen current.
@@ -178,6 +178,7 @@ public partial class ServiceCalibDialog : Window
       try
         {
         Dispatcher.ShutdownStarted += Dispatcher_ShutdownStarted;
+        Closed += (s, e) => Dispatcher.ShutdownStarted -= Dispatcher_ShutdownStarted;
         Closing += ServiceCalibDialog_Closing;
 
         // Looks up step0 to step9 by name and adds only those found, so `steps.Count` equals the
@@ -560,10 +561,10 @@ public partial class ServiceCalibDialog : Window
       }
 
     /// <summary>
-    /// While a calibration runs, `btnOk` is disabled and the close is refused. After the user
-    /// confirms, this close is cancelled and the token is cancelled instead. `commRun` then stops
-    /// the generator and calls Close again, and that second close is not prompted because the token
-    /// is cancelled.
+    /// While a calibration runs, `btnOk` is disabled and the close is refused. Otherwise the close
+    /// is refused before the question, so declining keeps the window open. After the user
+    /// confirms, the token is cancelled instead. `commRun` then stops the generator and calls Close
+    /// again, and that second close is neither prompted nor refused because the token is cancelled.
     /// </summary>
     private async void ServiceCalibDialog_Closing(object? sender, CancelEventArgs e)
       {
@@ -573,12 +574,12 @@ public partial class ServiceCalibDialog : Window
           {
           e.Cancel = true;
           }
-        else
+        else if( !cancel.IsCancellationRequested )
           {
+          e.Cancel = true;
           if( await queryCancel() )
             {
             cancel.Cancel();
-            e.Cancel = true;
             }
           }
         }
@@ -1732,7 +1733,10 @@ public partial class ServiceCalibDialog : Window
           btnUseConfig_Lock = true;
           configWritten = await writeCalib(false);
           Result = configWritten;
-          MsgBox.Show(Owner, App.ResString("CalibrationStored"));
+          if( configWritten )
+            {
+            MsgBox.Show(Owner, App.ResString("CalibrationStored"));
+            }
           }
         finally
           {
@@ -1742,10 +1746,10 @@ public partial class ServiceCalibDialog : Window
       }
 
     /// <summary>
-    /// Rebuilds the state list only when the flags change. It shows each set flag inside a fixed
-    /// mask, using its resource text or else its name, and shows "OK" when none qualify. A
-    /// zero-valued member always fails the mask test, so HasFlag's always-true result for it never
-    /// adds an entry. The monitor values refresh on every report.
+    /// Rebuilds the state list on the first report and whenever the flags change. It shows each set
+    /// flag inside a fixed mask, using its resource text or else its name, and shows "OK" when none
+    /// qualify. A zero-valued member always fails the mask test, so HasFlag's always-true result for
+    /// it never adds an entry. The monitor values refresh on every report.
     /// </summary>
     void IoNotification_OnIoReport(CmdIoReportResp io)
       {

@@ -573,8 +573,6 @@ namespace QUANETIX.Objects
 			// Keeps at most 15 characters, matching the 16-character width readConfig reads. A
 			// 20-character password is sent as its first 15.
 			byteBuffer.Write_ZeroString( UserPassword.Length < 16 ? UserPassword : UserPassword.Substring( 0, 15 ) );
-
-			Note = "NOTE1234";
 			byteBuffer.Write_ZeroString( Note.Length < 16 ? Note : Note.Substring( 0, 15 ) );
 			Service_GDT.writeConfig( byteBuffer );
 			Service_NLT.writeConfig( byteBuffer );
@@ -655,9 +653,9 @@ namespace QUANETIX.Objects
 			{
 				// Reverses the fraction scaling. For example, a stored 0.70 becomes Sensor_Filter
 				// = 70.
-				Sensor_Filter = byteBuffer.Read_Single() * 100;
-				Position_Dev = byteBuffer.Read_Single() * 100;
-				Position_DevTime = byteBuffer.Read_Single();
+				Sensor_Filter = byteBuffer.Read_Single_BE() * 100;
+				Position_Dev = byteBuffer.Read_Single_BE() * 100;
+				Position_DevTime = byteBuffer.Read_Single_BE();
 			}
 
 			// version 2 defines new flag order, old flags will be converted if necessary

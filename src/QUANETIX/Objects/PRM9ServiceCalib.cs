@@ -49,7 +49,7 @@ public class PRM9ServiceCalib
     public static PRM9ServiceCalib FromBinary(ByteBuffer buffer)
     {
         PRM9ServiceCalib result = new();
-        if (result.ReadBinary(buffer))
+        if (!result.ReadBinary(buffer))
         {
             result.Stamp = 0;
         }
