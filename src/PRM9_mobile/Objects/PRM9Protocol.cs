@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.IO.Ports;
 using System.Threading.Tasks;
 using UtilsLib;
-using sty = System.Threading;
+using System.Threading;
 namespace PRM9_mobile.Objects
 {
     public class PRM9Protocol:A3A4Protocol
@@ -131,7 +131,7 @@ namespace PRM9_mobile.Objects
             return packet;
         }
 
-        public async Task<CmdInfo> CmdInfoCommand(CmdInfo cmdInfo, sty.CancellationToken token)
+        public async Task<CmdInfo> CmdInfoCommand(CmdInfo cmdInfo, CancellationToken token)
         {
             CmdInfo rel = null;
             A3A4Response resp = await MasterSendAndReceive(cmdInfo.CommandData.ToArray(), token, CMD_INFO_RESP);
@@ -141,7 +141,7 @@ namespace PRM9_mobile.Objects
             return rel;
         }
 
-        public async Task<CmdIoReportResp> CmdIoReportCommand(int interval, sty.CancellationToken token)
+        public async Task<CmdIoReportResp> CmdIoReportCommand(int interval, CancellationToken token)
         {
             CmdIoReportResp rel = null;
             var cmd = new CmdIoReport(AuthToken) { Interval = interval };
@@ -152,7 +152,7 @@ namespace PRM9_mobile.Objects
             return rel;
         }
 
-        public async Task<CmdFlowReportResp> CmdFlowReportCommand(int interval, sty.CancellationToken token)
+        public async Task<CmdFlowReportResp> CmdFlowReportCommand(int interval, CancellationToken token)
         {
             CmdFlowReportResp rel = null;
             var cmd = new CmdFlowReport(AuthToken) { Interval = interval };
@@ -163,7 +163,7 @@ namespace PRM9_mobile.Objects
             return rel;
         }
 
-        public async Task<CmdDebugReportResp> CmdDebugReportCommand(int interval, sty.CancellationToken token)
+        public async Task<CmdDebugReportResp> CmdDebugReportCommand(int interval, CancellationToken token)
         {
             CmdDebugReportResp rel = null;
             var cmd = new CmdDebugReport(AuthToken) { Interval = interval };
@@ -174,7 +174,7 @@ namespace PRM9_mobile.Objects
             return rel;
         }
 
-        public async Task<CmdCfgWriteResp> CmdWriteCfg(CmdCfg cmd, sty.CancellationToken token)
+        public async Task<CmdCfgWriteResp> CmdWriteCfg(CmdCfg cmd, CancellationToken token)
         {
             CmdCfgWriteResp rel = null;
             cmd.CmdType = CMD_CFG_WRITE;
@@ -185,7 +185,7 @@ namespace PRM9_mobile.Objects
             return rel;
         }
 
-        public async Task<CmdCfg> internalCmdReadCfg(byte page, sty.CancellationToken token)
+        public async Task<CmdCfg> internalCmdReadCfg(byte page, CancellationToken token)
         {
             CmdCfg rel = null;
             var cmd = new CmdCfg(AuthToken, page);
@@ -196,7 +196,7 @@ namespace PRM9_mobile.Objects
             return rel;
         }
 
-        public async Task<CmdCfg> CmdReadCfg(byte page, sty.CancellationToken token)
+        public async Task<CmdCfg> CmdReadCfg(byte page, CancellationToken token)
         {
             CmdCfg rel = null;
             var info = await CmdInfoCommand(CmdInfo.Default(), token);
@@ -209,7 +209,7 @@ namespace PRM9_mobile.Objects
             return rel;
         }
 
-        public async Task<CmdCalib> CmdCalibMode(bool calibOn, bool ainCurrent, double dacOut = 0, double canLed = 0, double errLed = 0, double rgbRedLed = 0, double rgbGreenLed = 0, double rgbBlueLed = 0, sty.CancellationToken token = default)
+        public async Task<CmdCalib> CmdCalibMode(bool calibOn, bool ainCurrent, double dacOut = 0, double canLed = 0, double errLed = 0, double rgbRedLed = 0, double rgbGreenLed = 0, double rgbBlueLed = 0, CancellationToken token = default)
         {
             CmdCalib rel = null;
             var cmd = new CmdCalib(AuthToken, calibOn, ainCurrent, dacOut, canLed, errLed, rgbRedLed, rgbGreenLed, rgbBlueLed);
@@ -220,7 +220,7 @@ namespace PRM9_mobile.Objects
             return rel;
         }
 
-        public async Task<CmdLogInfo> CmdLogInfo(sty.CancellationToken token, bool lockWrite)
+        public async Task<CmdLogInfo> CmdLogInfo(CancellationToken token, bool lockWrite)
         {
             CmdLogInfo rel = null;
             var cmd = new CmdLogInfo(AuthToken,lockWrite);
@@ -233,7 +233,7 @@ namespace PRM9_mobile.Objects
 
         }
 
-        public async Task<CmdLogRead> CmdLogRead(sty.CancellationToken token, uint address, uint size)
+        public async Task<CmdLogRead> CmdLogRead(CancellationToken token, uint address, uint size)
         {
             CmdLogRead rel = null;
             var cmd = new CmdLogRead(AuthToken,address,size);
@@ -244,7 +244,7 @@ namespace PRM9_mobile.Objects
             return rel;
         }
 
-        public async Task<byte[]> CmdLogReadBlock(sty.CancellationToken token, uint address, uint size)
+        public async Task<byte[]> CmdLogReadBlock(CancellationToken token, uint address, uint size)
         {
             if (size > 32768)
                 throw new Exception("Size must be less than 32768");
@@ -310,7 +310,7 @@ namespace PRM9_mobile.Objects
             return rel;
         }
 
-        public async Task<CmdServiceResp> CmdService(byte mode, uint data, sty.CancellationToken token)
+        public async Task<CmdServiceResp> CmdService(byte mode, uint data, CancellationToken token)
         {
             var cmd = new ByteBuffer(16);
             cmd.Write((byte)CMD_SERVICE);
@@ -322,17 +322,17 @@ namespace PRM9_mobile.Objects
             return DecodeCommand(resp.data) as CmdServiceResp;
         }
 
-        public async Task<CmdServiceResp>CmdReset(sty.CancellationToken token)
+        public async Task<CmdServiceResp>CmdReset(CancellationToken token)
         {
             return await CmdService(0x4c, 0xa7b3, token);
         }
 
 
-        public async Task<CmdServiceResp> CmdSetDefaultConfig(sty.CancellationToken token)
+        public async Task<CmdServiceResp> CmdSetDefaultConfig(CancellationToken token)
         {
             return await CmdService(0xcc, 0x26b4, token);
         }
-        public async Task<CmdServiceResp> CmdGenerator(byte mode, int data, int offset, double t1, double t2, int input, sty.CancellationToken token = default)
+        public async Task<CmdServiceResp> CmdGenerator(byte mode, int data, int offset, double t1, double t2, int input, CancellationToken token = default)
         {
             var cmd = new ByteBuffer(16);
             cmd.Write((byte)CMD_SERVICE);
@@ -348,7 +348,7 @@ namespace PRM9_mobile.Objects
             return DecodeCommand(resp.data) as CmdServiceResp;
         }
 
-        public async Task<CmdServiceResp> CmdBootloader(sty.CancellationToken token, bool mcuControl=false)
+        public async Task<CmdServiceResp> CmdBootloader(CancellationToken token, bool mcuControl=false)
         {
             var cmd = new ByteBuffer(16);
             cmd.Write((byte)CMD_SERVICE);
@@ -362,7 +362,7 @@ namespace PRM9_mobile.Objects
             return DecodeCommand(resp.data) as CmdServiceResp;
         }
 
-        public async Task<CmdServiceResp> CmdService(byte mode, int data, sty.CancellationToken token)
+        public async Task<CmdServiceResp> CmdService(byte mode, int data, CancellationToken token)
         {
             CmdServiceResp rel = null;
             var cmd = new CmdService(AuthToken,mode,data);
@@ -373,7 +373,7 @@ namespace PRM9_mobile.Objects
             return rel;
         }
 
-        public async Task<CmdBridge> CmdBridge(bool enable, sty.CancellationToken token)
+        public async Task<CmdBridge> CmdBridge(bool enable, CancellationToken token)
         {
             CmdBridge rel = null;
             var cmd = new CmdBridge(AuthToken, enable);
@@ -384,7 +384,7 @@ namespace PRM9_mobile.Objects
             return rel;
         }
 
-        public async Task<CmdLogService> CmdLogService(int data, sty.CancellationToken token)
+        public async Task<CmdLogService> CmdLogService(int data, CancellationToken token)
         {
             CmdLogService rel = null;
             var cmd = new CmdLogService(AuthToken, Convert.ToInt32(data));
@@ -395,7 +395,7 @@ namespace PRM9_mobile.Objects
             return rel;
         }
 
-        public async Task<bool> CmdWriteData(uint adrFlags, byte[] data, int offset, int size, sty.CancellationToken token)
+        public async Task<bool> CmdWriteData(uint adrFlags, byte[] data, int offset, int size, CancellationToken token)
         {
             bool rel = false;
             var cmd = new ByteBuffer();
@@ -419,7 +419,7 @@ namespace PRM9_mobile.Objects
 
         }
 
-        public async Task<CmdAuthResp> CmdAuth(string password, sty.CancellationToken token)
+        public async Task<CmdAuthResp> CmdAuth(string password, CancellationToken token)
         {
             CmdAuthResp auth_resp = null;
             var cmd = new ByteBuffer();
