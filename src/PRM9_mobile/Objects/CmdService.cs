@@ -182,7 +182,7 @@ namespace PRM9_mobile.Objects
   : base(msg)
   {
    // Flags arrives as a single byte, and Valid tests its bit 0.
-   Flags = (byte)msg.Read_Byte();
+   Flags = msg.Read_Byte();
    BlockSize = msg.Read_UInt32_BE();
    FlashSize = msg.Read_UInt32_BE();
    LogOffset = msg.Read_UInt32_BE();

@@ -31,7 +31,7 @@ namespace PRM9_mobile.Objects
 
         public override uint InitVirtual(ByteBuffer buffer, uint hours)
         {
-            Hours = (uint)hours;
+            Hours = hours;
             Version = buffer.Read_UInt32();
             return hours;
         }
@@ -64,8 +64,8 @@ namespace PRM9_mobile.Objects
 
         public override uint InitVirtual(ByteBuffer buffer, uint hours)
         {
-            Hours = (uint)hours;
-            Timestamp = (uint)(hours + buffer.Read_UInt16());
+            Hours = hours;
+            Timestamp = hours + buffer.Read_UInt16();
             return hours;
         }
 
@@ -334,9 +334,9 @@ namespace PRM9_mobile.Objects
 
         public override uint InitVirtual(ByteBuffer buffer, uint hours)
         {
-            Hours = (uint)hours;
+            Hours = hours;
             int l1 = buffer.ReadIndex;
-            Timestamp = (uint)(hours + buffer.Read_UInt16());
+            Timestamp = hours + buffer.Read_UInt16();
             State = buffer.Read_Byte();
             Source = buffer.Read_Byte();
             Version = buffer.Read_UInt32();
@@ -396,8 +396,8 @@ namespace PRM9_mobile.Objects
 
         public override uint InitVirtual(ByteBuffer buffer, uint hours)
         {
-            Hours = (uint)hours;
-            Timestamp = (uint)(hours + buffer.Read_UInt16());
+            Hours = hours;
+            Timestamp = hours + buffer.Read_UInt16();
             AinSetp = buffer.Read_Int16();
             Range = buffer.Read_Byte();
             Flags = buffer.Read_Byte();
@@ -443,7 +443,7 @@ namespace PRM9_mobile.Objects
         public override uint InitVirtual(ByteBuffer buffer, uint hours)
         {
             Hours = hours;
-            Timestamp = (uint)(hours + buffer.Read_UInt16());
+            Timestamp = hours + buffer.Read_UInt16();
             Flags = buffer.Read_Byte();
             return hours;
         }

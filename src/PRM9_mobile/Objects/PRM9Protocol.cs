@@ -254,7 +254,7 @@ namespace PRM9_mobile.Objects
             for (uint ix = 0; ix < size; )
             {
                 var ss = Math.Min(1024, size - ix);
-                commands.Add(address + ix, new CmdLogRead(AuthToken, (uint)(address + ix), ss)); 
+                commands.Add(address + ix, new CmdLogRead(AuthToken, address + ix, ss)); 
                 ix += ss;
             }
 
@@ -387,7 +387,7 @@ namespace PRM9_mobile.Objects
         public async Task<CmdLogService> CmdLogService(int data, CancellationToken token)
         {
             CmdLogService rel = null;
-            var cmd = new CmdLogService(AuthToken, Convert.ToInt32(data));
+            var cmd = new CmdLogService(AuthToken, data);
             A3A4Response resp = await MasterSendAndReceive(cmd.CommandData.ToArray(), token, CMD_LOG_SERVICE_RESP);
             var r = DecodeCommand(resp.data);
             if (r != null)
