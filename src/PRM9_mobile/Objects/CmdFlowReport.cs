@@ -12,7 +12,7 @@ namespace PRM9_mobile.Objects
   public int Interval = 500;
 
   public CmdFlowReport(uint authToken)
-    : base(0x14, authToken)
+    : base(PRM9Protocol.CMD_FLOW_REPORT, authToken)
   { // CmdFlowReport
   } // CmdFlowReport
 
@@ -38,7 +38,7 @@ namespace PRM9_mobile.Objects
   public CmdDebugReport(uint authToken) : base(authToken)
   {
    // Overwrites the type the base constructor set, so CommandData sends 21 (0x15) instead of 0x14.
-   CmdType = 21; // Debug report
+   CmdType = PRM9Protocol.CMD_DEBUG_REPORT; // Debug report
   }
  }
 }

@@ -37,7 +37,7 @@ namespace PRM9_mobile.Objects
    public uint BaseAbility { get { return ByteBuffer.Get_UInt32_LE(Abitilites, 0x0); } }
 
    public CmdInfo()
-    : base(0x03)
+    : base(PRM9Protocol.CMD_INFO)
    {
    } // CmdInfo
 
@@ -104,7 +104,7 @@ namespace PRM9_mobile.Objects
     {
      ProductVersion = el7_config.Objects.AppInfo.SeaAppVersion(),
      ProductNumber = CmdInfo.PC_NUMBER,
-     ProtoVersion = 1,
+     ProtoVersion = PRM9Protocol.PROTOCOL_VERSION,
      HwVariant = 0,
     };
     return cmd;

@@ -12,7 +12,7 @@ namespace PRM9_mobile.Objects
   public int Interval = 500;
 
   public CmdIoReport(uint authToken)
-    : base(0x13, authToken)
+    : base(PRM9Protocol.CMD_IO_REPORT, authToken)
   { // CmdIoReport
   } // CmdIoReport
 

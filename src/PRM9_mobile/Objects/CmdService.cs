@@ -18,7 +18,7 @@ namespace PRM9_mobile.Objects
 
 
   public CmdService(uint authToken, byte mode, int data) :
-    base(0x30, authToken)
+    base(PRM9Protocol.CMD_SERVICE, authToken)
   {
    Mode = mode;
    Data = data;
@@ -55,7 +55,7 @@ namespace PRM9_mobile.Objects
   public byte Enable;
 
   public CmdBridge(uint authToken, bool enable) :
-    base(0x71, authToken)
+    base(PRM9Protocol.CMD_BRIDGE, authToken)
   {
    // Enabling sends the byte 0x21 and disabling sends 0; the parsing constructor keeps the raw
    // byte.
@@ -92,7 +92,7 @@ namespace PRM9_mobile.Objects
   public double T2;
 
   public CmdGenerator(uint authToken, byte mode, int data, int offset, double t1, double t2) :
-    base(0x30, authToken)
+    base(PRM9Protocol.CMD_SERVICE, authToken)
   {
    Mode = mode;
    Data = data;
@@ -136,7 +136,7 @@ namespace PRM9_mobile.Objects
  {
   public int Data;
 
-  public CmdLogService(uint authToken, int data) : base(0x2a, authToken)
+  public CmdLogService(uint authToken, int data) : base(PRM9Protocol.CMD_LOG_SERVICE, authToken)
   {
    Data = data;
   }
@@ -173,7 +173,7 @@ namespace PRM9_mobile.Objects
   public uint LogSize;
   protected bool lockWrite;
 
-  public CmdLogInfo(uint authToken, bool lockWrite) : base(0x28, authToken)
+  public CmdLogInfo(uint authToken, bool lockWrite) : base(PRM9Protocol.CMD_LOG_INFO, authToken)
   {
    this.lockWrite = lockWrite;
   }
@@ -213,7 +213,7 @@ namespace PRM9_mobile.Objects
   public bool ChunkValid;
   public byte[] Data;
 
-  public CmdLogRead(uint authToken, uint address, uint size) : base(0x29, authToken)
+  public CmdLogRead(uint authToken, uint address, uint size) : base(PRM9Protocol.CMD_LOG_READ, authToken)
   {
    Address = address;
    Size = size;

@@ -26,14 +26,14 @@ namespace PRM9_mobile.Objects
   /// Write request (0x21): Data is appended after the page byte in CommandData.
   /// </summary>
   public CmdCfg(uint authToken, byte page, byte[] data) 
-    : base(0x21, authToken)
+    : base(PRM9Protocol.CMD_CFG_WRITE, authToken)
   { // CmdCfg
    Page = page;
    Data = data;
   } // CmdCfg
 
   public CmdCfg(uint authToken, byte page)
-     : base(0x20, authToken)
+     : base(PRM9Protocol.CMD_CFG_READ, authToken)
   { // CmdCfg
    Page = page;
   } // CmdCfg
@@ -88,7 +88,7 @@ namespace PRM9_mobile.Objects
     bool calibOn, bool ainCurrent, double dacOut,
     double canLed, double errLed,
     double rgbRedLed, double rgbGreenLed, double rgbBlueLed
-    ) : base(25, authToken)
+    ) : base(PRM9Protocol.CMD_CALIB, authToken)
   { // CmdCalib
    this.CalibOn = calibOn;
    this.AinCurrent = ainCurrent;
