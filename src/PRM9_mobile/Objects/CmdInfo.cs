@@ -100,14 +100,13 @@ namespace PRM9_mobile.Objects
 
    public static CmdInfo Default()
    {
-    var cmd = new CmdInfo
+    return new CmdInfo
     {
      ProductVersion = el7_config.Objects.AppInfo.SeaAppVersion(),
      ProductNumber = CmdInfo.PC_NUMBER,
      ProtoVersion = PRM9Protocol.PROTOCOL_VERSION,
      HwVariant = 0,
     };
-    return cmd;
    }
 
    // IO >= 1.80.0.0
