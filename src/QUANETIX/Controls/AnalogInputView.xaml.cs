@@ -130,22 +130,22 @@ namespace QUANETIX.Controls
 
             // Each group is enabled only when the config reports the given flag as enabled;
             // disabled radios still show the loaded value.
-            var enabled = config.IsEnabled(0x400000u);
+            var enabled = config.IsEnabled(PRM9Config.ENABLED_FUNCTION_RANGE);
             rangeNegative.IsEnabled = enabled;
             rangePositive.IsEnabled = enabled;
 
-            enabled = config.IsEnabled(0x200000u);
+            enabled = config.IsEnabled(PRM9Config.ENABLED_FUNCTION_POLARITY);
             polarityNegative.IsEnabled = enabled;
             polarityPositive.IsEnabled = enabled;
 
-            enabled = config.IsEnabled(0x100000u);
+            enabled = config.IsEnabled(PRM9Config.ENABLED_FUNCTION_TYPE_OF_SIGNAL);
             foreach (var radio in inputSignalRadio)
             {
                 if (radio == null) continue;
                 radio.IsEnabled = enabled;
             }
 
-            enabled = config.IsEnabled(0x4000000u);
+            enabled = config.IsEnabled(PRM9Config.ENABLED_FUNCTION_ERROR_OUTPUT);
             outputErrorEnable.IsEnabled = enabled;
             outputErrorDisable.IsEnabled = enabled;
 

@@ -675,31 +675,31 @@ namespace QUANETIX.Controls
 				pidP.Visibility = pidI.Visibility = pidD.Visibility = Visibility.Visible;
 
 				pidP.Text = config.Position_PID.Kp.ToString("G5");
-				pidP.IsEnabled = config.IsEnabled(64u);
+				pidP.IsEnabled = config.IsEnabled(PRM9Config.ENABLED_FUNCTION_PID_POS_P);
 				pidI.Text = config.Position_PID.Ki.ToString("G5");
-				pidI.IsEnabled = config.IsEnabled(128u);
+				pidI.IsEnabled = config.IsEnabled(PRM9Config.ENABLED_FUNCTION_PID_POS_I);
 				pidD.Text = config.Position_PID.Kd.ToString("G5");
-				pidD.IsEnabled = config.IsEnabled(256u);
+				pidD.IsEnabled = config.IsEnabled(PRM9Config.ENABLED_FUNCTION_PID_POS_D);
 
 				pidCoilAP.Text = config.CoilA_PID.Kp.ToString("G5");
-				pidCoilAP.IsEnabled = config.IsEnabled(512u);
+				pidCoilAP.IsEnabled = config.IsEnabled(PRM9Config.ENABLED_FUNCTION_PID_CURRA_P);
 				pidCoilAI.Text = config.CoilA_PID.Ki.ToString("G5");
-				pidCoilAI.IsEnabled = config.IsEnabled(1024u);
+				pidCoilAI.IsEnabled = config.IsEnabled(PRM9Config.ENABLED_FUNCTION_PID_CURRA_I);
 				pidCoilAD.Text = config.CoilA_PID.Kd.ToString("G5");
-				pidCoilAD.IsEnabled = config.IsEnabled(2048u);
+				pidCoilAD.IsEnabled = config.IsEnabled(PRM9Config.ENABLED_FUNCTION_PID_CURRA_D);
 
 				pidCoilBP.Text = config.CoilB_PID.Kp.ToString("G5");
-				pidCoilBP.IsEnabled = config.IsEnabled(4096u);
+				pidCoilBP.IsEnabled = config.IsEnabled(PRM9Config.ENABLED_FUNCTION_PID_CURRB_P);
 				pidCoilBI.Text = config.CoilB_PID.Ki.ToString("G5");
-				pidCoilBI.IsEnabled = config.IsEnabled(8192u);
+				pidCoilBI.IsEnabled = config.IsEnabled(PRM9Config.ENABLED_FUNCTION_PID_CURRB_I);
 				pidCoilBD.Text = config.CoilB_PID.Kd.ToString("G5");
-				pidCoilBD.IsEnabled = config.IsEnabled(16384u);
+				pidCoilBD.IsEnabled = config.IsEnabled(PRM9Config.ENABLED_FUNCTION_PID_CURRB_D);
 
 				dithAAmpl.Text = config.CoilA_Dithering.Amplitude.ToString("F0");
 				dithAFreq.Text = config.CoilA_Dithering.Frequency.ToString("F0");
 				dithBAmpl.Text = config.CoilB_Dithering.Amplitude.ToString("F0");
 				dithBFreq.Text = config.CoilB_Dithering.Frequency.ToString("F0");
-				bool e = config.IsEnabled(33554432u);
+				bool e = config.IsEnabled(PRM9Config.ENABLED_FUNCTION_DITHERING);
 				dithAAmpl.IsEnabled = e;
 				dithAFreq.IsEnabled = e;
 				dithBAmpl.IsEnabled = e;

@@ -708,7 +708,7 @@ namespace QUANETIX.Controls
                     positiveOnly = config.SingleCoilConfig;
                     // Only the user channel enables or disables the checkbox and editor from cfg;
                     // the other channels keep their current state.
-                    linEnable.IsEnabled = cfg.IsEnabled(4);
+                    linEnable.IsEnabled = cfg.IsEnabled(PRM9Config.ENABLED_FUNCTION_NLT);
                     pointsEditor.IsEnabled = linEnable.IsEnabled;
                     contentGroup.Header = App.ResString("CommandSignalUserLinearization");
                     break;

@@ -57,13 +57,13 @@ namespace QUANETIX.Controls {
 			}
 			// Each group is enabled by its own flag passed to IsEnabled. The dither flag enables
 			// both coils' dither controls together.
-			var enabled = cfg.IsEnabled(0x8000);
+			var enabled = cfg.IsEnabled(PRM9Config.ENABLED_FUNCTION_CURRENT_A);
 			currentASlider.IsEnabled = enabled;
 			currentA.IsEnabled = enabled;
-			enabled = cfg.IsEnabled(0x10000);
+			enabled = cfg.IsEnabled(PRM9Config.ENABLED_FUNCTION_CURRENT_B);
 			currentBSlider.IsEnabled = enabled;
 			currentB.IsEnabled = enabled;
-			enabled = cfg.IsEnabled(0x2000000);
+			enabled = cfg.IsEnabled(PRM9Config.ENABLED_FUNCTION_DITHERING);
 			ditherA.IsEnabled = enabled;
 			ditherB.IsEnabled = enabled;
 
