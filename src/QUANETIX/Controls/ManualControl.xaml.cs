@@ -119,7 +119,7 @@ namespace QUANETIX.Controls {
 				213 => t2,
 				_ => T2
 			};
-			generator.Input = ((int)App.UILevel < 16) ? 1 : 0;
+			generator.Input = (App.UILevel < PRM9_mobile.Objects.CmdAuthResp.CmdAuthResult.Guest) ? 1 : 0;
 			if (!norifyLock) {
 				CML.AppLog.Write($"updateManualMode {generator}");
 				ioNotification.SetGenerator(generator);
