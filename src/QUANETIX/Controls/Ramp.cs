@@ -129,7 +129,7 @@ namespace QUANETIX.Controls
 
         private static void propertyValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            if ((d as Ramp) is Ramp ramp)
+            if (d is Ramp ramp)
             {
                 ramp.ValueChanged?.Invoke(ramp, new ValueChangedEventArgs() { Value = ramp.Value });
                 ramp.build();
