@@ -250,14 +250,13 @@ namespace QUANETIX.Controls
 
       Polyline buildArrow(double scale)
       {
-        Polyline line;
         // Above 85 the arrows run from the centre to the amplitude lines. Otherwise
         // BuildOuterArrow is used with the endpoints swapped. Math.Max(0.1, ampl) keeps the arrow
         // from having zero length at amplitude 0.
         PointCollection seg = amplitudeSlider.Value > 85 ?
           CanvasUtils.BuildArrow(xpos, vcenter, xpos, vcenter - scale * Math.Max(0.1, ampl)) :
           CanvasUtils.BuildOuterArrow(xpos, vcenter - scale * Math.Max(0.1, ampl), xpos, vcenter);
-        line = new Polyline()
+        return new Polyline()
         {
           Stroke = Brushes.Black,
           StrokeThickness = 1,
@@ -265,7 +264,6 @@ namespace QUANETIX.Controls
           StrokeMiterLimit = 0,
           Points = seg,
         };
-        return line;
       }
 
       // A scale of -1 mirrors the arrow onto the lower amplitude line.
