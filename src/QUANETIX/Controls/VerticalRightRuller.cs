@@ -63,7 +63,7 @@ namespace QUANETIX.Controls
                             y += 2.0;
                         }
 
-                        Line line3 = new Line
+                        Line tick = new Line
                         {
                             Y1 = y,
                             Y2 = y,
@@ -73,7 +73,7 @@ namespace QUANETIX.Controls
                             StrokeThickness = 1.0,
                             SnapsToDevicePixels = true
                         };
-                        this.Children.Add(line3);
+                        this.Children.Add(tick);
                         string text = x.ToString(this.NumberFormat);
                         TextBlock textBlock = new TextBlock
                         {
