@@ -42,17 +42,17 @@ namespace QUANETIX.Controls
         /// </summary>
         public void OnResize(System.Windows.FrameworkElement control)
         {
-            foreach (var control1 in controls)
+            foreach (var position in controls)
             {
-                control1.control.Margin = new Thickness(
-                    control1.Left * control.ActualWidth / width,
-                    control1.Top * control.ActualHeight / height,
+                position.control.Margin = new Thickness(
+                    position.Left * control.ActualWidth / width,
+                    position.Top * control.ActualHeight / height,
                     0,
                     0
                 );
 
-                control1.control.Width = control1.Width * control.ActualWidth / width;
-                control1.control.Height = control1.Height * control.ActualHeight / height;
+                position.control.Width = position.Width * control.ActualWidth / width;
+                position.control.Height = position.Height * control.ActualHeight / height;
             }
         }
     }
