@@ -58,35 +58,35 @@ namespace QUANETIX.Dialogs
 		void init()
 		{
 			// Sanitize bits to shield old storage from new disabling function
-			EnabledFunctions &= ~0x00080008u;
+			EnabledFunctions &= ~(PRM9Config.ENABLED_FUNCTION_SERVICE_GAIN | PRM9Config.ENABLED_FUNCTION_SERVICE_DEADBAND);
 
-			addButton(App.ResString("TypeOfSignal"), 0x00100000u);
-			addButton(App.ResString("Parameter_INVPOL"), 0x00200000u);
-			addButton(App.ResString("Parameter_INVSETP"), 0x00400000u);
-			addButton(App.ResString("SwitchingOffTheOutputAfterInputError"), 0x04000000u);
-			addButton(App.ResString("Treshold"), 0x00000020u);
-			addButton(App.ResString("Linearization"), 0x00000004u);
-			addButton(App.ResString("Positive_gain"), 0x00020000u);
-			addButton(App.ResString("Negative_gain"), 0x00040000u);
-			addButton(App.ResString("Positive_deadband"), 0x00800000u);
-			addButton(App.ResString("Negative_deadband"), 0x01000000u);
+			addButton(App.ResString("TypeOfSignal"), PRM9Config.ENABLED_FUNCTION_TYPE_OF_SIGNAL);
+			addButton(App.ResString("Parameter_INVPOL"), PRM9Config.ENABLED_FUNCTION_POLARITY);
+			addButton(App.ResString("Parameter_INVSETP"), PRM9Config.ENABLED_FUNCTION_RANGE);
+			addButton(App.ResString("SwitchingOffTheOutputAfterInputError"), PRM9Config.ENABLED_FUNCTION_ERROR_OUTPUT);
+			addButton(App.ResString("Treshold"), PRM9Config.ENABLED_FUNCTION_THRESHOLD);
+			addButton(App.ResString("Linearization"), PRM9Config.ENABLED_FUNCTION_NLT);
+			addButton(App.ResString("Positive_gain"), PRM9Config.ENABLED_FUNCTION_POSITIVE_GAIN);
+			addButton(App.ResString("Negative_gain"), PRM9Config.ENABLED_FUNCTION_NEGATIVE_GAIN);
+			addButton(App.ResString("Positive_deadband"), PRM9Config.ENABLED_FUNCTION_POSITIVE_DEADBAND);
+			addButton(App.ResString("Negative_deadband"), PRM9Config.ENABLED_FUNCTION_NEGATIVE_DEADBAND);
 
-			addButton(App.ResString("EnablePIDPosition"), 0x00000001u);
-			addButton(App.ResString("PIDPositionI"), 0x00000080u);
-			addButton(App.ResString("PIDPositionD"), 0x00000100u);
-			addButton(App.ResString("PIDPositionP"), 0x00000040u);
+			addButton(App.ResString("EnablePIDPosition"), PRM9Config.ENABLED_FUNCTION_PID_POS);
+			addButton(App.ResString("PIDPositionI"), PRM9Config.ENABLED_FUNCTION_PID_POS_I);
+			addButton(App.ResString("PIDPositionD"), PRM9Config.ENABLED_FUNCTION_PID_POS_D);
+			addButton(App.ResString("PIDPositionP"), PRM9Config.ENABLED_FUNCTION_PID_POS_P);
 
-			addButton(App.ResString("EnablePIDCurrent"), 0x00000002u);
-			addButton(App.ResString("PIDCurrentCoilAI"), 0x00000400u);
-			addButton(App.ResString("PIDCurrentCoilAD"), 0x00000800u);
-			addButton(App.ResString("PIDCurrentCoilAP"), 0x00000200u);
-			addButton(App.ResString("PIDCurrentCoilBI"), 0x00002000u);
-			addButton(App.ResString("PIDCurrentCoilBD"), 0x00004000u);
-			addButton(App.ResString("PIDCurrentCoilBP"), 0x00001000u);
+			addButton(App.ResString("EnablePIDCurrent"), PRM9Config.ENABLED_FUNCTION_PID_CURR);
+			addButton(App.ResString("PIDCurrentCoilAI"), PRM9Config.ENABLED_FUNCTION_PID_CURRA_I);
+			addButton(App.ResString("PIDCurrentCoilAD"), PRM9Config.ENABLED_FUNCTION_PID_CURRA_D);
+			addButton(App.ResString("PIDCurrentCoilAP"), PRM9Config.ENABLED_FUNCTION_PID_CURRA_P);
+			addButton(App.ResString("PIDCurrentCoilBI"), PRM9Config.ENABLED_FUNCTION_PID_CURRB_I);
+			addButton(App.ResString("PIDCurrentCoilBD"), PRM9Config.ENABLED_FUNCTION_PID_CURRB_D);
+			addButton(App.ResString("PIDCurrentCoilBP"), PRM9Config.ENABLED_FUNCTION_PID_CURRB_P);
 
 			// This mask holds two bits, so both share one checkbox and one checked state.
-			addButton(App.ResString("LimitCurrentCoil"), 0x00018000u);
-			addButton(App.ResString("Dithering"), 0x02000000u);
+			addButton(App.ResString("LimitCurrentCoil"), PRM9Config.ENABLED_FUNCTION_CURRENT_A | PRM9Config.ENABLED_FUNCTION_CURRENT_B);
+			addButton(App.ResString("Dithering"), PRM9Config.ENABLED_FUNCTION_DITHERING);
 
 			// The column count is half the square root of the box count, at least 1. The row count
 			// is the box count divided by the column count, rounded up. With 23 boxes, sqrt gives
