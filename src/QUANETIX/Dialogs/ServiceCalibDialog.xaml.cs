@@ -289,7 +289,7 @@ public partial class ServiceCalibDialog : Window
 
         // Reads the calibration record, using the same id 0x81 that `writeCalib` uses to store
         // `PRM9ServiceCalib`.
-        var response = await protocol.CmdReadCfg(0x81, cancel.Token);
+        var response = await protocol.CmdReadCfg(CmdCfg.PAGE_SERVICE_CALIB, cancel.Token);
 
         if( response?.Data != null )
           {
@@ -324,7 +324,7 @@ public partial class ServiceCalibDialog : Window
             }
 
           // Reads the main configuration, the same id 0 that `writeConfig` writes.
-          response = await protocol.CmdReadCfg(0, cancel.Token);
+          response = await protocol.CmdReadCfg(CmdCfg.PAGE_CONFIG, cancel.Token);
 
           calibOk = response?.Data != null;
 
@@ -830,7 +830,7 @@ public partial class ServiceCalibDialog : Window
       {
       ByteBuffer buffer = new ByteBuffer(512);
       config.writeConfig(buffer, -1);
-      return (await protocol.CmdWriteCfg(new CmdCfg(protocol.AuthToken, 0x00, buffer.ToArray()),
+      return (await protocol.CmdWriteCfg(new CmdCfg(protocol.AuthToken, CmdCfg.PAGE_CONFIG, buffer.ToArray()),
                                         token ?? cancel.Token))?.Result == 0;
       }
 
@@ -1682,7 +1682,7 @@ public partial class ServiceCalibDialog : Window
             ByteBuffer buffer = new ByteBuffer(512);
             calib.WriteBinary(buffer);
 
-            var response = new CmdCfg(protocol.AuthToken, 0x81, buffer.ToArray());
+            var response = new CmdCfg(protocol.AuthToken, CmdCfg.PAGE_SERVICE_CALIB, buffer.ToArray());
             ok = (await protocol.CmdWriteCfg(response, token))?.Result == 0;
 
             ActualConfig.RamOnlyConfig = false;
