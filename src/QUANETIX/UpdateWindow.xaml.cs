@@ -138,26 +138,26 @@ public partial class UpdateWindow : Window
             // comes from ControlProductNumber.
             switch (resp1.ProductNumber)
             {
-                case 0x0055AE89u: 
-                case 0xFE55AE89u:
-                    controlInBootloader = (resp1.ProductNumber == 0xFE55AE89u);
+                case CmdInfo.CONTROL_NUMBER: 
+                case CmdInfo.CONTROL_BOOTLOADER_NUMBER:
+                    controlInBootloader = (resp1.ProductNumber == CmdInfo.CONTROL_BOOTLOADER_NUMBER);
                     controlVersionStr = resp1.ControlVersionStr;
                     controlVersion = resp1.ControlProductVersion;
                     ctrlBridge = true;
                     break;
-                case 0xFE55AE97u: 
-                    ioInBootloader = (resp1.ProductNumber == 0xFE55AE97u);
+                case CmdInfo.IO_BOOTLOADER_NUMBER: 
+                    ioInBootloader = (resp1.ProductNumber == CmdInfo.IO_BOOTLOADER_NUMBER);
                     ioVersionStr = resp1.IoVersionStr;
                     ioVersion = resp1.ProductVersion;
                     ioInBootloader = true;
                     break;
-                case 0x0055AE97u:
-                    ioInBootloader = (resp1.ProductNumber == 0xFE55AE97u);
+                case CmdInfo.IO_NUMBER:
+                    ioInBootloader = (resp1.ProductNumber == CmdInfo.IO_BOOTLOADER_NUMBER);
                     ioVersionStr = resp1.IoVersionStr;
                     ioVersion = resp1.ProductVersion;
                     controlVersionStr = resp1.ControlVersionStr;
                     controlVersion = resp1.ControlProductVersion;
-                    controlInBootloader = (resp1.ControlProductNumber == 0xFE55AE89u);
+                    controlInBootloader = (resp1.ControlProductNumber == CmdInfo.CONTROL_BOOTLOADER_NUMBER);
                     break;
                 default:
                     invalidFirmware = true;
