@@ -21,7 +21,7 @@ namespace QUANETIX.Objects
         /// Both constants hold the same value; reads compare against STAMP only.
         /// </summary>
         public const uint STAMP_V1 = 75072300u;
-        public const uint STAMP = 75072300u;
+        public const uint STAMP = STAMP_V1;
 
         /// <summary>
         /// The order of these fields matches the binary and JSON order used below.
