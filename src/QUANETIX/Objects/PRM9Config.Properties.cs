@@ -164,16 +164,14 @@ namespace QUANETIX.Objects
 		/// </summary>
 		public int AnalogInputSignal_MapToControl() // called from config to ctrl mapping
 		{
-			var ctrlValue = AnalogInputSignal;
-			return ctrlValue;
+			return AnalogInputSignal;
 		}
 
 		// called from ctrl to config mapping
 		//
 		public void AnalogInputSignal_MapToConfig( int value )
 		{
-			var confVal = value;
-			AnalogInputSignal = confVal;
+			AnalogInputSignal = value;
 		}
 
 		/// <summary>

@@ -428,13 +428,12 @@ namespace QUANETIX.Objects
 
 			// Version, type and timestamp sit beside "Data" at the root. IsValid and FromJson read
 			// them from there.
-			JsonValue root = JsonValue.CreateObject(
+			return JsonValue.CreateObject(
 				"version", Version,
 				"type", Type,
 				"timestamp", Timestamp,
 				"Data", data
 				);
-			return root;
 		}
 
 

@@ -33,7 +33,7 @@ public class PRM9ServiceCalib
 
     public static PRM9ServiceCalib FromJson(JsonValue value)
     {
-        PRM9ServiceCalib result = new()
+        return new()
         {
             SingleCoil = JsonValue.GetBoolean(value, "singleCoil", false),
             InvPolSen = JsonValue.GetBoolean(value, "negativeDirection", false),
@@ -43,7 +43,6 @@ public class PRM9ServiceCalib
             Snv = JsonValue.GetString(value, "snv", ""),
             Batch = JsonValue.GetString(value, "batch", ""),
         };
-        return result;
     }
 
     public static PRM9ServiceCalib FromBinary(ByteBuffer buffer)
@@ -60,7 +59,7 @@ public class PRM9ServiceCalib
     {
         // Key names match the ones FromJson reads, so ToJson output loads back unchanged; Stamp is
         // not part of the JSON form.
-        JsonValue result = JsonValue.CreateObject([
+        return JsonValue.CreateObject([
             "singleCoil", SingleCoil,
             "negativeDirection", InvPolSen,
             "coilConfig", CoilConfig,
@@ -69,7 +68,6 @@ public class PRM9ServiceCalib
             "snv", Snv,
             "batch", Batch,
         ]);
-        return result;
     }
 
     public void WriteBinary(ByteBuffer buffer)

@@ -32,10 +32,9 @@ public class UseSemaphore: IDisposable
     {
         // With a finite timeout the wait can return false; Locked is then false and Dispose does
         // nothing. Cancellation throws before any instance exists.
-        UseSemaphore result = new(semaphore){
+        return new(semaphore){
             locked = await semaphore.WaitAsync(millisecondsTimeout, cancellationToken),
         };
-        return result;
     }
     public static Task<UseSemaphore> WaitAsync(SemaphoreSlim semaphore)
     {

@@ -170,7 +170,6 @@ public class ValueAccessor
         fieldName = fielName;
         this.baseName = baseName;
         this.attribute = attribute;
-        var type = obj.GetType();
         unitName = member.Name + "_Unit";
         // The format is read once, from the object given at construction; later calls with another
         // object keep it.
@@ -402,7 +401,6 @@ public class DoubleAccessor : ValueAccessor
     public DoubleAccessor(ValueInfoAttribute attribute, string fielName, string baseName, object obj, 
         MemberInfo member) : base(attribute, fielName, baseName, obj, member)
     {
-        var type = obj.GetType();
         limitsName = member.Name + "_Limits";
     }
 
@@ -499,7 +497,6 @@ public class BoolAccessor : ValueAccessor
     {
         True = App.ResString(GetValue(obj, member.Name + "_True", "true"));
         False = App.ResString(GetValue(obj, member.Name + "_False", "false"));
-        var type = obj.GetType();
     }
 
     public override string GetString(object? obj = null, bool withUnit = true)
