@@ -514,8 +514,7 @@ public partial class UpdateWindow : Window
             // yet in its bootloader.
             if (notResponding || controlInBootloader == false)
             {
-                var resp2 = await protocol.CmdBootloader(token, true);
-                resp = (resp2 != null);
+                resp = await protocol.CmdBootloader(token, true) != null;
                 if (resp)
                 {
                     await Task.Delay(300, token);
@@ -551,8 +550,7 @@ public partial class UpdateWindow : Window
             }
 
             AppLog.Write("Test firmwre start");
-            var resp3 = await protocol.CmdBridge(false, token);            
-            resp = resp3 != null;
+            resp = await protocol.CmdBridge(false, token) != null;
             if (resp)
             {
                 await Task.Delay(500, token);
