@@ -1682,8 +1682,8 @@ public partial class ServiceCalibDialog : Window
             ByteBuffer buffer = new ByteBuffer(512);
             calib.WriteBinary(buffer);
 
-            var response = new CmdCfg(protocol.AuthToken, CmdCfg.PAGE_SERVICE_CALIB, buffer.ToArray());
-            ok = (await protocol.CmdWriteCfg(response, token))?.Result == 0;
+            var request = new CmdCfg(protocol.AuthToken, CmdCfg.PAGE_SERVICE_CALIB, buffer.ToArray());
+            ok = (await protocol.CmdWriteCfg(request, token))?.Result == 0;
 
             ActualConfig.RamOnlyConfig = false;
 
