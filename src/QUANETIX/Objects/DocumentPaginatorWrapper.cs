@@ -109,9 +109,9 @@ namespace QUANETIX.Objects
             return header;
         }
 
-        private System.Windows.Media.DrawingVisual drawFooter(System.Windows.Media.DrawingVisual header, string text)
+        private System.Windows.Media.DrawingVisual drawFooter(System.Windows.Media.DrawingVisual footer, string text)
         {
-            using (var dc = header.RenderOpen())
+            using (var dc = footer.RenderOpen())
             {
                 System.Windows.Media.Pen pen = new System.Windows.Media.Pen(System.Windows.Media.Brushes.Black, 1);
 
@@ -127,7 +127,7 @@ namespace QUANETIX.Objects
                 var ft2 = makeText(text);
                 dc.DrawText(ft2, new System.Windows.Point(dimensions.FooterContent.Right - ft2.Width, Top));
             }
-            return header;
+            return footer;
         }
 
         private System.Windows.Media.FormattedText makeText(string text)
