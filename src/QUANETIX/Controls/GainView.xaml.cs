@@ -469,10 +469,10 @@ namespace QUANETIX.Controls
 
             var points = new PointCollection();
             double gain;
-            double offs;
+            double negativeSlope;
             var thr = thresholdSlider.Value;
             gain = positiveGainSlider.Value;
-            offs = negativeGainSlider.Value;
+            negativeSlope = negativeGainSlider.Value;
             var maxY = 100d;
             var minY = -100d;
             var maxX = 100d;
@@ -482,12 +482,12 @@ namespace QUANETIX.Controls
             // maxX = 100/2+10 = 60, and minY = -110 is clipped, giving minX = 10-100 = -90. The
             // points are then (-100,-100), (-90,-100), (10,0), (60,100), (100,100).
             maxY = gain * (100d - thr);
-            minY = offs * (-100d - thr);
+            minY = negativeSlope * (-100d - thr);
 
             if (minY < -100)
             {
                 minY = -100;
-                minX = thr - 100d / offs;
+                minX = thr - 100d / negativeSlope;
                 points.Add(new Point(XPos(-100), YPos(-100)));
                 points.Add(new Point(XPos(minX), YPos(-100)));
             }
